@@ -166,12 +166,3 @@ public interface IVerifyCacheService
     void Save(VerifyCache cache);
     void Clear();
 }
-
-/// <summary>What moving the launcher's data out of the legacy folder did.</summary>
-public enum LauncherDataMigrationOutcome
-{
-    Migrated,
-    NoLegacyFolder,
-    AlreadyMigrated,
-    RootHasSettings,
-}

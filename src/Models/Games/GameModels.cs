@@ -1,17 +1,5 @@
 namespace BrabeVio.Models.Games;
 
-/// <summary>Which game a runtime operation targets.</summary>
-public enum GameId
-{
-    /// <summary>
-    /// There is no None member; where no game applies, the contracts use GameId? instead.
-    /// </summary>
-    Valrelio1,
-    Valrelio2,
-    Valrelio3,
-    ValrelioX
-}
-
 /// <summary>What the library shows for one game: readiness, not maturity.</summary>
 public enum GameLibraryStatus
 {
@@ -45,6 +33,3 @@ public enum RebuildScope
     Compile,    // compile only
     Full        // extract and compile
 }
-
-/// <summary>How a game is staged.</summary>
-public enum GameStage { Stable, Beta, InDevelopment }

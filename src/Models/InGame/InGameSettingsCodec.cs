@@ -78,7 +78,7 @@ public static class InGameSettingsCodec
 
         // Only 0 counts as windowed; any other stored value, and a missing key (default 2), reads
         // as fullscreen.
-        settings.DisplayMode = Int(display, "display_mode", 2) == 0 ? InGameDisplayMode.Windowed : InGameDisplayMode.Fullscreen;
+        settings.DisplayMode = Int(display, "display_mode", 2) == 0 ? InGameDisplayMode.Windowed : InGameDisplayMode.Borderless;
         settings.DisplayId = Int(display, "display_id", 0);
 
         settings.TargetFps = (int)Int(goal, "fps", 60L);
@@ -98,7 +98,7 @@ public static class InGameSettingsCodec
         settings.Msaa = (int)Int(goal, "msaa", 1);
         // Out-of-range stored modes are clamped into the enum so the cast never yields an
         // undefined value.
-        settings.AaMode = (AaMode)Math.Clamp((int)Int(goal, "aa-mode", 0), (int)AaMode.Off, (int)AaMode.Cmaa2);
+        settings.AaMode = (AaMode)Math.Clamp((int)Int(goal, "aa-mode", 0), (int)AaMode.Off, (int)AaMode.Smaa);
         // The file stores the opposite sense (PS2 shadows on), so the flag is inverted here and
         // again on write.
         settings.ExtendedShadows = !Bool(goal, "ps2-shadow?", false);
@@ -106,7 +106,7 @@ public static class InGameSettingsCodec
         settings.ForceEnvmap = Bool(goal, "force-envmap?", true);
         settings.Ps2ParticleCap = Bool(goal, "ps2-parts?", false);
 
-        settings.SoundOutput = (SoundOutput)Math.Clamp((int)Int(goal, "sound-output-mode", 0), (int)SoundOutput.NullSink, (int)SoundOutput.LowLatency);
+        settings.SoundOutput = (SoundOutput)Math.Clamp((int)Int(goal, "sound-output-mode", 0), (int)SoundOutput.Auto, (int)SoundOutput.Surround71);
         settings.VolumeSfx = Volume(goal, "memcard-volume-sfx", volumeScale);
         settings.VolumeMusic = Volume(goal, "memcard-volume-music", volumeScale);
         settings.VolumeDialog = Volume(goal, "memcard-volume-dialog", volumeScale);
