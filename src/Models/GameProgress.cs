@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using BrabeVio.Models.Games;
 
 namespace BrabeVio.Models;
 
@@ -13,4 +14,17 @@ public sealed record SaveBackup(SaveBackupState State, DateTime? WhenUtc = null,
 {
     public static readonly SaveBackup NotSignedIn = new(SaveBackupState.NotSignedIn);
     public static readonly SaveBackup NotBackedUp = new(SaveBackupState.NotBackedUp);
+}
+
+/// <summary>The account's play over all games: the total, and each game's share keyed by
+/// runtime name.</summary>
+public sealed record AccountProgress(
+    [property: JsonPropertyName("play_time_seconds")] long PlayTimeSeconds,
+    [property: JsonPropertyName("games")] Dictionary<string, GameProgress> Games)
+{
+    /// <summary>A game the service has no sessions for reads as never played.</summary>
+    public GameProgress For(GameId game) =>
+        Games.TryGetValue(GameCatalog.Get(game).RuntimeName, out var progress)
+            ? progress
+            : new GameProgress(0, null, 0);
 }

@@ -79,9 +79,9 @@ public sealed class AccountSession : IAccountSession
             }
 
             var stored = _credentials.Read(_credentialTarget);
-            // A swept old target with no current one reports Cleared, so the caller can tell the
+            // A swept old target with no current one reports RetiredRealm, so the caller can tell the
             // user a saved sign-in went away.
-            if (stored is null) return removedRetired ? RestoreOutcome.Cleared : RestoreOutcome.SignedOut;
+            if (stored is null) return removedRetired ? RestoreOutcome.RetiredRealm : RestoreOutcome.SignedOut;
 
             var refresh = await _oidc.RefreshAsync(stored, ct);
             if (!refresh.Refreshed)
