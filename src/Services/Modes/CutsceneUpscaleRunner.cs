@@ -8,6 +8,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using BrabeVio.Helpers;
 using BrabeVio.Models.Games;
 using BrabeVio.Models.Modes;
+using System.ComponentModel;
+using BrabeVio.Models;
 
 namespace BrabeVio.Services.Modes;
 
@@ -433,4 +435,32 @@ public sealed class CutsceneUpscaleRunner : ObservableObject, ICutsceneUpscaleRu
         CutsceneStep.Encode => "encoding",
         _ => step.ToString().ToLowerInvariant(),
     };
+}
+
+/// <summary>Which tool this run is: none, the preparation pass, or the upscale.</summary>
+public enum CutsceneRunKind { None, Prepare, Upscale }
+
+/// <summary>
+/// The cutscene upscale's one run at a time.
+/// </summary>
+public interface ICutsceneUpscaleRunner : INotifyPropertyChanged
+{
+    bool IsRunning { get; }
+    CutsceneRunKind Kind { get; }
+    GameInfo Game { get; }      // the run's game, whichever page shows it
+    string StageText { get; }
+    double Percent { get; }
+
+    /// <summary>The preparation pass on its own.</summary>
+    Task<bool> PrepareAsync(GameId game);
+
+    /// <summary>
+    /// only defaults to null; PrepareAsync is the way to run the preparation pass alone.
+    /// </summary>
+    Task<bool> StartAsync(GameId game, IReadOnlyCollection<string>? only = null);
+    /// <summary>
+    /// Takes no game, because the runner holds only one run at a time.
+    /// </summary>
+    void Cancel();
+    event Action<GameId> Completed;
 }
