@@ -27,6 +27,7 @@ public class ModalTemplateSelector : DataTemplateSelector
     public DataTemplate? UpscaleClipsTemplate { get; set; }
     public DataTemplate? RemoveUpscaleTemplate { get; set; }
     public DataTemplate? SignInTemplate { get; set; }
+    public DataTemplate? UnsupportedDiscTemplate { get; set; }
 
     public override DataTemplate? SelectTemplate(object? item, DependencyObject container)
     {
@@ -52,6 +53,7 @@ public class ModalTemplateSelector : DataTemplateSelector
             ModalType.LogoutConfirm => LogoutConfirmTemplate,
             ModalType.ExitConfirm => ExitConfirmTemplate,
             ModalType.SignIn => SignInTemplate,
+            ModalType.UnsupportedDisc => UnsupportedDiscTemplate,
             _ => null,
         };
     }

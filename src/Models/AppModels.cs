@@ -15,6 +15,7 @@ public enum BottomBarState
     HomeRebuild,   // Rebuild.
     SettingsSave,  // Unsaved changes on the settings page.
     Hidden,
+    BrowseOnly,    // A page with nothing to act on: the bar shows its status, no button.
     Checking,
     Downloading,
     DownloadPaused,
@@ -52,6 +53,7 @@ public enum ModalType
     RemoveUpscale,
     UninstallGame,
     SignIn,
+    UnsupportedDisc, // The install folder holds files of the player's own that an install won't overwrite.
 }
 
 /// <summary>A page the launcher can navigate to.</summary>

@@ -142,7 +142,7 @@ public partial class GameTileViewModel(GameInfo info) : ObservableObject
 
     public Brush StatusBrush => ThemeBrushes.Get(StatusBrushKey);
 
-    public bool ShowStage => Info.Stage != GameStage.Supported;
+    public bool ShowStage => Info.Stage != GameStage.Stable;
     public string StageChip => Info.StageChip;
     public string StageNote => Info.StageNote;
 

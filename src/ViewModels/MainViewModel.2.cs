@@ -33,7 +33,7 @@ public partial class MainViewModel : ViewModelBase
 	[ObservableProperty]
 	private string _updatePromptText = "";
 
-	private readonly Dictionary<ChangelogKind, Task<(ChangelogDocument Document, string WebsiteUrl)>>
+	private readonly Dictionary<ChangelogKind, Task<(ChangelogDocument? Changelog, string? Message)>>
 		_changelogTabs = [];
 
 	private Task _changelogLoad = Task.CompletedTask;
@@ -207,7 +207,7 @@ public partial class MainViewModel : ViewModelBase
 		_game.GameOutput += line => (_runningGameLog ?? Log).Append(line);
 
 		// footer commands
-		BottomBar.PrimaryActionCommand = BarPrimaryActionCommand;
+		BottomBar.PrimaryActionCommand = BottomBarActionCommand;
 		BottomBar.SecondaryActionCommand = BarSecondaryActionCommand;
 		BottomBar.UpdateLauncherCommand = UpdateLauncherCommand;
 		BottomBar.RetryConnectionCommand = RetryConnectionCommand;
@@ -217,7 +217,7 @@ public partial class MainViewModel : ViewModelBase
 		_account.AuthStateChanged += OnAuthStateChanged;
 		Sidebar.PropertyChanged += OnSidebarPropertyChanged;
 		Sidebar.LogOutRequested += () => OpenModal(ModalType.LogoutConfirm);
-		Sidebar.SignInRequested += () => BeginSignIn();
+		Sidebar.SignInRequested += () => BeginSignIn(createAccount: false);
 
 		SignIn = new SignInViewModel(account, toast, () => Log);
 

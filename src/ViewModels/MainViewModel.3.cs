@@ -472,7 +472,7 @@ public partial class MainViewModel : ViewModelBase
             return;
         }
 
-        if (BottomBar.State is BottomBarState.Downloading or BottomBarState.DownloadingLocked)
+        if (BottomBar.State is BottomBarState.Downloading or BottomBarState.DownloadPaused)
         {
             _toast.Warning("Launcher update blocked",
                            "A download is in progress. Let it finish (or cancel) before updating the launcher.");
@@ -758,7 +758,7 @@ public partial class MainViewModel : ViewModelBase
             return;
         }
 
-        if (BottomBar.State is BottomBarState.Home or BottomBarState.HomeRebuild)
+        if (BottomBar.State is BottomBarState.HomePlay or BottomBarState.HomeRebuild)
         {
             // The last check expires after the on-demand cooldown; past it, check again before launching.
             if (_appSettings.AutoUpdateEnabled
@@ -852,6 +852,151 @@ public partial class MainViewModel : ViewModelBase
     /// </summary>
     private static bool IsCompletedAgainst(string? completedSha256, ManifestFile file)
         => string.Equals(completedSha256, file.Sha256, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// Downloads the pending files of the current manifest into the install folder: the install,
+    /// an update, a resume after a pause, and the bar's repair all end here. The saved download
+    /// state carries what finished and what was in flight, so an interrupted run picks up where it
+    /// stopped; a finished run records the runtime's version and build keys.
+    /// </summary>
+    private async Task DownloadPendingFiles()
+    {
+        // A paused run resumes through here; a running one is not started twice.
+        if ((IsDownloading && !IsPaused) || _pendingUpdates is not { Count: > 0 } pending || _currentManifest is not { } manifest)
+            return;
+
+        _appSettings = _settings.Load();
+        var installPath = _appSettings.InstallPath;
+        _runIsInstall ??= !_game.IsClientInstalled(_appSettings.RuntimeDirectory);
+
+        var carry = CarryOver(_settings.LoadDownloadState(), manifest.Version);
+        var state = carry.State;
+        state.CurrentVersion = manifest.Version;
+        var todo = pending
+            .Where(f => !IsCompletedAgainst(state.Completed.GetValueOrDefault(f.Path), f))
+            .ToList();
+
+        // An install into a folder that already holds some of its files asks once before
+        // replacing them; an update replaces files by design.
+        if (_runIsInstall == true && !_overwriteConfirmed)
+        {
+            var existing = todo.Count(f => File.Exists(
+                Path.Combine(installPath, f.Path.Replace('/', Path.DirectorySeparatorChar))));
+            if (existing > 0)
+            {
+                OverwriteFileCount = existing;
+                OpenModal(ModalType.OverwriteConfirm);
+                return;
+            }
+        }
+
+        var log = Log;
+        log.BeginSection(_runIsInstall == true ? "Install" : "Update");
+        foreach (var note in carry.Notes)
+            log.Append(note);
+
+        var totalBytes = pending.Sum(f => f.Size);
+        var bytesDone = totalBytes - todo.Sum(f => f.Size);
+        var filesDone = pending.Count - todo.Count;
+
+        _downloadCts?.Dispose();
+        _downloadCts = new CancellationTokenSource();
+        var ct = _downloadCts.Token;
+        _downloadErrorMessage = null;
+        IsPaused = false;
+        IsDownloading = true;
+        UpdateBottomBar();
+
+        using var retries = new RunRetries(_download);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        var bytesAtStart = bytesDone;
+        try
+        {
+            foreach (var batch in todo.Chunk(RuntimeDownloadConcurrency))
+            {
+                await Task.WhenAll(batch.Select(async file =>
+                {
+                    retries.InFlight = file;
+                    // Only the file the saved state names as in flight has resumable bytes.
+                    var resumeFrom = state.InProgressFile == file.Path ? TryGetPartialSize(installPath, file.Path) : 0;
+                    state.InProgressFile = file.Path;
+                    _settings.SaveDownloadState(state);
+
+                    var progress = new Progress<(long bytesRead, long totalBytes)>(p =>
+                    {
+                        var percent = DownloadProgress.Percent(bytesDone, p.bytesRead, totalBytes);
+                        var seconds = clock.Elapsed.TotalSeconds;
+                        BottomBar.DownloadProgress = percent;
+                        BottomBar.DownloadText = DownloadProgress.Describe(percent, totalBytes);
+                        BottomBar.DownloadDetail = $"{filesDone + 1:N0} / {pending.Count:N0} files, {retries.Describe()}";
+                        BottomBar.DownloadSpeed = seconds > 0
+                            ? ByteFormat.Format((long)((bytesDone - bytesAtStart + p.bytesRead - resumeFrom) / seconds)) + "/s"
+                            : "";
+                        _discord.SetUpdating((int)percent);
+                    });
+
+                    try
+                    {
+                        await _download.DownloadFileAsync(manifest.BaseUrl, file, installPath, progress, resumeFrom,
+                            _appSettings.BandwidthLimitMbps, _appSettings.KeepPreUpdateBackups, ct);
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        throw new DownloadRunException(DescribeManifestFileFailure(file, ex, manifest.Version), ex);
+                    }
+
+                    bytesDone += file.Size;
+                    filesDone++;
+                    state.Completed[file.Path] = file.Sha256;
+                    state.InProgressFile = null;
+                    _settings.SaveDownloadState(state);
+                }));
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // A pause keeps the run and its saved state for the resume; a cancel has already
+            // reset the bar and the state.
+            UpdateBottomBar();
+            return;
+        }
+        catch (DownloadRunException ex)
+        {
+            log.Append(ex.Message + ": " + ex.InnerException?.Message);
+            _downloadErrorMessage = ex.Message;
+            IsDownloading = false;
+            _discord.SetBrowsing();
+            _toast.Error(_runIsInstall == true ? "Install failed" : "Update failed", ex.Message);
+            UpdateBottomBar();
+            return;
+        }
+
+        // The runtime now matches the manifest: its version and build keys are what the rebuild
+        // check and the import read later.
+        var settings = _settings.Load();
+        settings.RuntimeVersion = manifest.Version;
+        settings.RuntimeBuildKeys = manifest.Games;
+        _settings.Save(settings);
+        _appSettings = settings;
+        _settings.SaveDownloadState(new DownloadState { CurrentVersion = manifest.Version, Completed = state.Completed });
+
+        log.Append($"Downloaded {todo.Count} files in {DurationFormat.Format(clock.Elapsed)}");
+        var installed = _runIsInstall == true;
+        _pendingUpdates = null;
+        _lastCheckedVersion = manifest.Version;
+        _runIsInstall = null;
+        IsDownloading = false;
+        BottomBar.DownloadText = "";
+        BottomBar.DownloadSpeed = "";
+        BottomBar.DownloadDetail = "";
+        BottomBar.DownloadProgress = 0;
+        _discord.SetBrowsing();
+        _toast.Success(installed ? "Runtime installed" : "Update complete", $"v{manifest.Version} is ready to play.");
+        UpdateBottomBar();
+    }
+
+    /// <summary>A file of the run that did not download, worded for the bar.</summary>
+    private sealed class DownloadRunException(string message, Exception inner) : Exception(message, inner);
 
     [RelayCommand]
     private async Task Retry()

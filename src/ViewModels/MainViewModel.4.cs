@@ -14,11 +14,7 @@ using BrabeVio.Models;
 using BrabeVio.Models.Session;
 using BrabeVio.Services;
 using BrabeVio.Services.Account;
-using BrabeVio.Services.Game;
-using BrabeVio.Services.RuntimeTools;
 using BrabeVio.Services.Session;
-using BrabeVio.Services.Update;
-using BrabeVio.Services.Update.Appliers;
 
 namespace BrabeVio.ViewModels;
 
@@ -528,8 +524,8 @@ public partial class MainViewModel : ViewModelBase
             return null;
         }
 
-        // Idle and Ended carry no useful activity, so nothing is appended for them.
-        var shown = session.Status.Activity != SessionActivity.Idle
+        // Running and Ended carry no useful activity, so nothing is appended for them.
+        var shown = session.Status.Activity != SessionActivity.Running
             && session.Status.Activity != SessionActivity.Ended;
 
         return !shown ? null : SessionText.Describe(session.Status);
@@ -645,7 +641,7 @@ public partial class MainViewModel : ViewModelBase
             return BottomBarState.HomeImport;
         }
 
-        return RebuildFor(_appSettings.ActiveGame) == RebuildWorkKind.None
+        return RebuildFor(_appSettings.ActiveGame) == RebuildScope.None
             ? BottomBarState.HomePlay
             : BottomBarState.HomeRebuild;
     }
@@ -659,14 +655,14 @@ public partial class MainViewModel : ViewModelBase
 
                 if (_settingsVm is { HasUnsavedChanges: true })
                 {
-                    await _settingsVm.SaveChangesAsync();
+                    _settingsVm.SaveCommand.Execute(null);
                 }
 
                 break;
 
             case BottomBarState.HomePlay:
             case BottomBarState.HomeUpdate:
-                await LaunchGame();
+                LaunchGame();
                 break;
 
             case BottomBarState.HomeInstall:
@@ -737,11 +733,11 @@ public partial class MainViewModel : ViewModelBase
                 break;
 
             case BottomBarState.HomeImport:
-                await ImportGame();
+                ImportFromBar();
                 break;
 
             case BottomBarState.HomeRebuild:
-                await RebuildGame(_appSettings.ActiveGame);
+                RebuildActiveGame();
                 break;
 
             case BottomBarState.DownloadPaused:

@@ -4,17 +4,10 @@ using System.Linq;
 using System.Net.Http;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DiscordRPC;
-using BrabeVio.Launcher;
+using BrabeVio.Helpers;
 using BrabeVio.Models;
 using BrabeVio.Models.Games;
-using BrabeVio.Models.News;
 using BrabeVio.Services.Account;
-using BrabeVio.Services.Install;
-using BrabeVio.Services.News;
-using BrabeVio.Services.Runtime;
-using BrabeVio.Services.Updates;
-using BrabeVio.Views.Account;
 using Microsoft.Win32;
 using Brushes = System.Windows.Media.Brushes;
 using Application = System.Windows.Application;
@@ -267,11 +260,23 @@ public partial class MainViewModel
 
     private async Task<(ChangelogDocument? Changelog, string? Message)> FetchChangelogAsync(ChangelogKind kind)
     {
-        (IReadOnlyList<GitHubRelease>? releases, string? message) = await _updates.GetReleasesAsync(
-            kind == ChangelogKind.Runtime ? _updates.RuntimeReleasesUrl : _updates.ClientReleasesUrl);
-        // A null release list passes through as a null document, leaving the message to explain
-        // why nothing is shown.
-        return (releases == null ? null : ChangelogParser.Parse(releases), message);
+        var url = kind == ChangelogKind.Runtime ? LauncherEndpoints.RuntimeChangelog : LauncherEndpoints.LauncherChangelog;
+        try
+        {
+            var document = ChangelogDocument.Parse(await _api.GetTextAsync(url));
+            // A document without a single entry shows the message instead of an empty list.
+            return document.Entries.Count == 0 ? (null, NoChangelogPublished) : (document, null);
+        }
+        catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
+        {
+            return (null, NoChangelogPublished);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            Log.BeginSection("Changelog");
+            Log.Append($"{url} could not be fetched: {ex.Message}");
+            return (null, ChangelogUnreachable);
+        }
     }
 
     [RelayCommand]
@@ -402,70 +407,4 @@ public partial class MainViewModel
         await Task.Delay(1000);
         RestartLauncher();
     }
-
-    [ObservableProperty]
-    private bool _isDownloading;
-
-    [ObservableProperty]
-    private bool _isPaused;
-
-    [ObservableProperty]
-    private bool _isChecking;
-
-    [ObservableProperty]
-    private ModalType? _activeModal;
-
-    [ObservableProperty]
-    private string _updatePromptText = "";
-
-    [ObservableProperty]
-    private bool _isLoadingChangelog;
-
-    [ObservableProperty]
-    private ChangelogDocument? _changelog;
-
-    [ObservableProperty]
-    private bool _showPreviousChangelogs;
-
-    [ObservableProperty]
-    private int _changelogTabIndex;
-
-    [ObservableProperty]
-    private string? _changelogMessage;
-
-    [ObservableProperty]
-    private ChangelogEntry? _whatsNewEntry;
-
-    [ObservableProperty]
-    private string _installDialogPath = "";
-
-    [ObservableProperty]
-    private string _installSizeEstimate = "";
-
-    [ObservableProperty]
-    private bool _isVerifyingInstall;
-
-    [ObservableProperty]
-    private string _verifyStatus = "";
-
-    [ObservableProperty]
-    private bool _showVerifyResult;
-
-    [ObservableProperty]
-    private string _verifyResultText = "";
-
-    [ObservableProperty]
-    private int _verifyFilesToDownload;
-
-    [ObservableProperty]
-    private string _verifyingInstallStatus = "";
-
-    [ObservableProperty]
-    private string _resetStatusTitle = "";
-
-    [ObservableProperty]
-    private string _resetStatusMessage = "";
-
-    [ObservableProperty]
-    private bool _isResetting;
 }

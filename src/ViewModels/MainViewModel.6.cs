@@ -11,84 +11,6 @@ namespace BrabeVio.ViewModels;
 
 public partial class MainViewModel : ViewModelBase
 {
-    [ObservableProperty]
-    public partial bool IsGameRunning { get; set; }
-
-    [ObservableProperty]
-    public partial string UninstallTitle { get; set; }
-
-    [ObservableProperty]
-    public partial string UninstallMessage { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsUninstallingGame { get; set; }
-
-    [ObservableProperty]
-    public partial string UpscaleTitle { get; set; }
-
-    [ObservableProperty]
-    public partial string UpscaleSummary { get; set; }
-
-    [ObservableProperty]
-    public partial bool UpscaleAll { get; set; }
-
-    [ObservableProperty]
-    public partial string RemoveUpscaleTitle { get; set; }
-
-    [ObservableProperty]
-    public partial string RemoveUpscaleMessage { get; set; }
-
-    [ObservableProperty]
-    public partial bool RemoveUpscaleCutscenes { get; set; }
-
-    [ObservableProperty]
-    public partial bool HasUpscaledCutscenes { get; set; }
-
-    [ObservableProperty]
-    public partial string RemoveUpscaleCutscenesLabel { get; set; }
-
-    [ObservableProperty]
-    public partial int OverwriteFileCount { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsOffline { get; set; }
-
-    [ObservableProperty]
-    public partial string ExitConfirmTitle { get; set; }
-
-    [ObservableProperty]
-    public partial string ExitConfirmMessage { get; set; }
-
-    [ObservableProperty]
-    public partial string LargeRedownloadSummary { get; set; }
-
-    [ObservableProperty]
-    public partial OnboardingStep OnboardingStep { get; set; }
-
-    [ObservableProperty]
-    public partial bool OnboardingIsFreshInstall { get; set; }
-
-    [ObservableProperty]
-    public partial string? PendingInstallPath { get; set; }
-
-    [ObservableProperty]
-    public partial string PendingInstallPathMessage { get; set; }
-
-    [ObservableProperty]
-    public partial bool PendingInstallPathError { get; set; }
-
-    [ObservableProperty]
-    public partial bool PendingInstallPathWarning { get; set; }
-
-    [ObservableProperty]
-    public partial bool PendingAutoLogin { get; set; }
-
-    [ObservableProperty]
-    public partial bool PendingDiscordPresence { get; set; }
-
-    [ObservableProperty]
-    public partial bool PendingAutoUpdate { get; set; }
-
     /// <summary>
     /// Keeps the settings view in step with the download state; the settings view-model can still
     /// be null when this runs, so the copy is skipped then.
@@ -160,44 +82,5 @@ public partial class MainViewModel : ViewModelBase
     partial void OnPendingInstallPathChanged(string? value)
     {
         ValidatePendingInstallPath();
-    }
-
-    [RelayCommand]
-    private void DismissWhatsNew()
-    {
-        CloseChangelog();
-    }
-
-    [RelayCommand]
-    private void UninstallGameCancel()
-    {
-        CloseUninstallGameModal();
-    }
-
-    [RelayCommand]
-    private async Task UninstallGameConfirm()
-    {
-        await ConfirmUninstallGameAsync();
-    }
-
-    [RelayCommand]
-    private void UpscaleClipsCancel()
-    {
-        CloseUpscaleModal();
-    }
-
-    [RelayCommand(CanExecute = nameof(CanConfirmUpscale))]
-    private void UpscaleClipsConfirm()
-    {
-        // Hands the selection to whoever awaits the completion; TrySetResult does nothing if it
-        // has already finished or none is waiting.
-        _upscaleCompletion?.TrySetResult(GetSelectedUpscaleIndices());
-        CloseUpscaleModal();
-    }
-
-    [RelayCommand]
-    private void RemoveUpscaleCancel()
-    {
-        CloseRemoveUpscaleModal();
     }
 }

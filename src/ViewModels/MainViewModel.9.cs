@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Input;
 using BrabeVio.Models;
 
 namespace BrabeVio.ViewModels;
@@ -5,6 +6,7 @@ namespace BrabeVio.ViewModels;
 public partial class MainViewModel : ViewModelBase
 {
     /// <summary>The bottom bar's main button: does whatever the bar's current state offers.</summary>
+    [RelayCommand]
     private async Task BottomBarActionAsync()
     {
         // States with no case here, such as a bar in its signing-in or idle state, fall through

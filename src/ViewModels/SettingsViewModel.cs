@@ -67,7 +67,7 @@ public partial class SettingsViewModel : ViewModelBase
         // The checkbox maps to an enum, so it is compared in the stored form and reported under
         // the enum's name.
         if ((QuickUpdateChecks ? VerifyMode.Quick : VerifyMode.Full) != _lastSaved.VerifyMode) yield return nameof(VerifyMode);
-        if ((UseLocalBuild ? RuntimeSource.LocalBuild : RuntimeSource.Official) != _lastSaved.RuntimeSource) yield return nameof(RuntimeSource);
+        if ((UseLocalBuild ? RuntimeSource.LocalBuild : RuntimeSource.Server) != _lastSaved.RuntimeSource) yield return nameof(RuntimeSource);
         // Saved "" normalises to null (see Save()), so null means no local runtime configured.
         if (LocalRuntimePath != (_lastSaved.LocalRuntimePath ?? "")) yield return nameof(LocalRuntimePath);
         if (LocalProjectPath != (_lastSaved.LocalProjectPath ?? "")) yield return nameof(LocalProjectPath);
@@ -253,7 +253,7 @@ public partial class SettingsViewModel : ViewModelBase
         current.CheckUpdatesOnLaunch = CheckUpdatesOnLaunch;
         current.CloseLauncherOnGameStart = CloseLauncherOnGameStart;
         current.VerifyMode = QuickUpdateChecks ? VerifyMode.Quick : VerifyMode.Full;
-        current.RuntimeSource = UseLocalBuild ? RuntimeSource.LocalBuild : RuntimeSource.Official;
+        current.RuntimeSource = UseLocalBuild ? RuntimeSource.LocalBuild : RuntimeSource.Server;
         // Blank detaches. Stored as null rather than "" so "none configured" is one value, not two.
         current.LocalRuntimePath = string.IsNullOrWhiteSpace(LocalRuntimePath) ? null : LocalRuntimePath.Trim();
         current.LocalProjectPath = string.IsNullOrWhiteSpace(LocalProjectPath) ? null : LocalProjectPath.Trim();
