@@ -25,8 +25,6 @@ public partial class App : Application
     private readonly CrashLogFolder _crashLogs = new(
         LauncherDataFolder.LegacyRoot, LauncherDataFolder.Root);
 
-    private const string OidcClientId = "your-oidc-client-id";
-
     [STAThread]
     private static void Main()
     {
@@ -224,18 +222,17 @@ public partial class App : Application
         // timeout.
         var accountHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
         services.AddSingleton<IOidcClient>(_ => new OidcClient(
-            accountHttp, LauncherEndpoints.Realm, OidcClientId,
-            "openid profile email offline_access", null));
+            accountHttp, LauncherEndpoints.Realm, TalsabexClient.ClientId,
+            TalsabexClient.Scope, null));
         services.AddSingleton<IAccountSession>(sp =>
         {
             return new AccountSession(
                 sp.GetRequiredService<IOidcClient>(),
                 sp.GetRequiredService<ICredentialService>(),
-                AccountSession.CredentialTargetFor(LauncherEndpoints.Realm, OidcClientId),
-                autoLogin: () => settingsService.Load().AutoLogin,
-                legacyClientId: null,
-                legacyCredentialTargetNames: [.. LauncherEndpoints.RetiredRealms.Select(
-                    realm => AccountSession.CredentialTargetFor(realm, OidcClientId))]);
+                AccountSession.CredentialTargetFor(LauncherEndpoints.Realm, TalsabexClient.ClientId),
+                staySignedIn: () => settingsService.Load().AutoLogin,
+                retiredCredentialTargets: [.. LauncherEndpoints.RetiredRealms.Select(
+                    realm => AccountSession.CredentialTargetFor(realm, TalsabexClient.ClientId))]);
         });
         services.AddSingleton<IAccountApi>(sp => new AccountApi(
             accountHttp, LauncherEndpoints.Api, sp.GetRequiredService<IAccountSession>()));
