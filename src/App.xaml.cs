@@ -155,8 +155,9 @@ public partial class App : Application
         {
             // This must run before anything below creates files under Root. Otherwise new defaults
             // would be mixed with the copied data.
-            LauncherDataMigration.Run(
+            var migration = LauncherDataMigration.Run(
                 LauncherDataFolder.LegacyRoot, LauncherDataFolder.Root, DateTime.UtcNow);
+            Trace.WriteLine($"Launcher data migration: {migration}");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

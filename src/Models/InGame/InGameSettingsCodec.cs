@@ -25,9 +25,9 @@ public static class InGameSettingsCodec
 
     /// <summary>
     /// Volumes are stored as fractions: Valrelio 1 keeps 0–1 and the later games keep 0–100, so a Valrelio 1
-    /// value of 0.75 becomes 75 on the shared scale and 75 / 1 = 0.75 on the way back.
+    /// value of 0.75 becomes 75 on the shared scale and 75 / 100 = 0.75 on the way back.
     /// </summary>
-    public static double VolumeScale(GameId game) => game == GameId.Valrelio1 ? 1 : 100;
+    public static double VolumeScale(GameId game) => game == GameId.Valrelio1 ? 100 : 1;
 
     /// <summary>The feature toggles that exist on one game but not the others, with their display text.</summary>
     public static IReadOnlyList<(string Key, string Title)> ExtraKeys(GameId game) => game switch
