@@ -149,13 +149,13 @@ public partial class App : Application
         base.OnStartup(e);
 
         // Migrate on disk first; everything below creates settings, logs, and state.
+        LauncherDataMigrationOutcome migration;
         try
         {
             // This must run before anything below creates files under Root. Otherwise new defaults
             // would be mixed with the copied data.
-            var migration = LauncherDataMigration.Run(
+            migration = LauncherDataMigration.Run(
                 LauncherDataFolder.LegacyRoot, LauncherDataFolder.Root, DateTime.UtcNow);
-            Trace.WriteLine($"Launcher data migration: {migration}");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -259,6 +259,11 @@ public partial class App : Application
         services.AddTransient<SettingsViewModel>();
 
         _serviceProvider = services.BuildServiceProvider();
+
+        // The migration ran before any log existed; its outcome goes to the active game's log.
+        var startLog = _serviceProvider.GetRequiredService<ILauncherLogs>().For(startupSettings.ActiveGame);
+        startLog.BeginSection("Start");
+        startLog.Append($"Launcher data migration: {migration}");
 
         var splash = new SplashWindow($"v{BrabeVio.Helpers.BuildVersion.Current}");
         splash.Show();
