@@ -2,7 +2,7 @@ using System.IO;
 using BrabeVio.Models;
 using BrabeVio.Models.Games;
 
-namespace BrabeVio.Services.Games;
+namespace BrabeVio.Services.Import;
 
 /// <summary>
 /// Owns the data-folder convention, and enumerates and deletes a game's import and build output:
