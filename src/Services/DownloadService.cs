@@ -248,9 +248,11 @@ public class DownloadService : IDownloadService
         }
         finally
         {
-            // The cache is saved even on cancellation or error, so hashes already computed are not
-            // lost. Files that were skipped or not reached this run drop out of it.
-            _verifyCache?.Save(new VerifyCache(DateTime.UtcNow, nextCache));
+            // When the cache is in use it is saved even on cancellation or error, so hashes already
+            // computed are not lost; a check that skipped it leaves it as it was. Files that were
+            // skipped or not reached this run drop out of it.
+            if (cacheActive)
+                _verifyCache!.Save(new VerifyCache(DateTime.UtcNow, nextCache));
         }
 
         return filesToUpdate;

@@ -41,13 +41,13 @@ public interface IDownloadService
     string BearerToken { get; set; }
 
     Task<List<ManifestFile>> GetFilesToUpdateAsync(ClientManifest manifest, string installPath, HashSet<string>? enabledGroups = null,
-        IProgress<(int, int, string)>? progress = null, bool skipCache = false, VerifyMode verifyMode = VerifyMode.Full, CancellationToken ct = default);
+        IProgress<(int completed, int total, string currentFile)>? progress = null, bool skipCache = false, VerifyMode verifyMode = VerifyMode.Full, CancellationToken ct = default);
 
     /// <summary>
     /// resumeFrom and bandwidthLimitMbps default to 0; backupExisting is the one optional flag that
     /// defaults to true.
     /// </summary>
-    Task DownloadFileAsync(string baseUrl, ManifestFile file, string installPath, IProgress<(long, long)>? progress = null,
+    Task DownloadFileAsync(string baseUrl, ManifestFile file, string installPath, IProgress<(long bytesRead, long totalBytes)>? progress = null,
         long resumeFrom = 0, int bandwidthLimitMbps = 0, bool backupExisting = true, CancellationToken ct = default);
 
     Task<ManifestFile> FindMismatchAsync(IReadOnlyList<ManifestFile> files, string installPath, IProgress<long>? progress = null, CancellationToken ct = default);

@@ -410,6 +410,6 @@ public interface IToolPackService
     /// <summary>
     /// Returns a directory path, the one RunAsync takes as toolDirectory.
     /// </summary>
-    Task<string> EnsureAsync(ToolPack pack, IProgress<(long, long)> progress, CancellationToken ct = default);
+    Task<string> EnsureAsync(ToolPack pack, IProgress<(long Done, long Total)> progress, CancellationToken ct = default);
     void Remove(ToolPack pack);
 }

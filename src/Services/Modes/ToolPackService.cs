@@ -75,10 +75,10 @@ public sealed class ToolPackService(ISettingsService settings, IApiService api, 
         Directory.CreateDirectory(status.Directory);
 
         // Only files that full verification finds absent or different are downloaded, so a partial
-        // pack resumes instead of starting over.
+        // pack resumes instead of starting over. The verify cache is skipped: it holds the game's files.
         var files = await download.GetFilesToUpdateAsync(
-            manifest, status.Directory, onLocked: null, onLog: null, invalidateOnPolicyChange: false,
-            mode: VerifyMode.Full, ct);
+            manifest, status.Directory, enabledGroups: null, progress: null, skipCache: true,
+            verifyMode: VerifyMode.Full, ct);
         var total = files.Sum(f => f.Size);
         long done = 0;
         foreach (var file in files)
