@@ -94,17 +94,17 @@ public class GameService : IGameService
 
         SessionJournalLocation journal = SessionJournalLocation.For(
             pid: process.Id,
-            arguments: BuildArguments(request),
-            runtimeDirectory: request.RuntimeDirectory,
+            gkArguments: BuildArguments(request),
+            gkDirectory: request.RuntimeDirectory,
             localAppData: SessionJournalLocation.LocalAppData());
         // The start time from the process itself is preferred; it is what Matches compares when a
         // later session adopts this launch, so a reused pid isn't mistaken for it.
         RunningGameRecord record = new(
-            pid: process.Id,
-            game: request.Game,
-            startedUtc: StartTimeUtc(process) ?? DateTime.UtcNow,
-            runtimeDirectory: exe,
-            journalPath: journal.FilePath);
+            Pid: process.Id,
+            Game: request.Game,
+            StartedUtc: StartTimeUtc(process) ?? DateTime.UtcNow,
+            ExePath: exe,
+            JournalPath: journal.FilePath);
         lock (_trackLock)
         {
             _tracked = record;

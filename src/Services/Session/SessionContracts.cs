@@ -13,7 +13,7 @@ public interface ISessionMonitor : INotifyPropertyChanged
     SessionState State { get; }
     SessionStatus Status { get; }
     TimeSpan Elapsed { get; }
-    void Begin(RunningGameRecord game, bool sawStart);
+    void Begin(RunningGameRecord game, bool postStart = false);
     /// <summary>
     /// The only async member of the monitor.
     /// </summary>

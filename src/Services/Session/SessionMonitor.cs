@@ -100,9 +100,9 @@ public sealed partial class SessionMonitor : ObservableObject, ISessionMonitor {
 
 	/// <summary>
 	/// Begins following <paramref name="game"/>'s session.
-	/// <paramref name="sawStart"/> is kept for the end of the session.
+	/// <paramref name="postStart"/>, that the launcher saw the game start, is kept for the end of the session.
 	/// </summary>
-	public void Begin(RunningGameRecord game, bool sawStart) {
+	public void Begin(RunningGameRecord game, bool postStart = false) {
 		if (_current is { } current) {
 			// A second Begin for the pid already followed is ignored, keeping the running follow
 			// and its figures.
@@ -124,7 +124,7 @@ public sealed partial class SessionMonitor : ObservableObject, ISessionMonitor {
 
 		var reader = new SessionJournalReader(location, game.Pid, Age, () => Identify(game, Probe(game.Pid)), log.Append, PollInterval);
 
-		var follow = new Follow(game, reader, new CancellationTokenSource(), new CancellationTokenSource(), Age, sawStart);
+		var follow = new Follow(game, reader, new CancellationTokenSource(), new CancellationTokenSource(), Age, postStart);
 
 		reader.Changed += snapshot => OnUiThread(() => {
 			// A snapshot from a replaced follow can still arrive through the dispatcher; the
