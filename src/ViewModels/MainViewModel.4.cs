@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Threading;
 using BrabeVio.Helpers;
 using BrabeVio.Models;
+using BrabeVio.Models.Games;
 using BrabeVio.Models.Session;
 using BrabeVio.Services;
 using BrabeVio.Services.Account;
