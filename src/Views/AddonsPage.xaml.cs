@@ -46,7 +46,7 @@ public partial class AddonsPage : UserControl
             oldViewModel.PropertyChanged -= OnViewModelPropertyChanged;
         if (e.NewValue is not AddonsViewModel viewModel) return;
         viewModel.PropertyChanged += OnViewModelPropertyChanged;
-        Tabs.SetTabVisible(ModesTab, viewModel.HasModes);
+        Tabs.SetTabVisible(ModesTab, viewModel.HasModes, animate: false);
         if (!viewModel.HasModes && Tabs.SelectedIndex == ModesTab)
             Tabs.SelectedIndex = 1;  
         // Dialogs are shown by the window's main view model; if the page has no window or that

@@ -48,7 +48,7 @@ public partial class SettingsPage : UserControl
     {
         if (e.PropertyName == nameof(SettingsViewModel.DebugTabVisible)
             && sender is SettingsViewModel vm)
-            Tabs.SetTabVisible(DebugTab, vm.DebugTabVisible);
+            Tabs.SetTabVisible(DebugTab, vm.DebugTabVisible, animate: true);
     }
 
     private void Tabs_SelectionChanged(object sender, System.EventArgs e)
