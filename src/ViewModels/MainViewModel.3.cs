@@ -916,6 +916,8 @@ public partial class MainViewModel : ViewModelBase
             {
                 await Task.WhenAll(batch.Select(async file =>
                 {
+                    // A pause or cancel between two files stops before the state is written again.
+                    ct.ThrowIfCancellationRequested();
                     retries.InFlight = file;
                     // Only the file the saved state names as in flight has resumable bytes.
                     var resumeFrom = state.InProgressFile == file.Path ? TryGetPartialSize(installPath, file.Path) : 0;
