@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using BrabeVio.Models;
 using BrabeVio.ViewModels;
 using Microsoft.Win32;
 
@@ -63,6 +64,12 @@ public partial class SettingsPage : UserControl
         // nothing.
         if (Window.GetWindow(this)?.DataContext is MainViewModel vm)
             vm.ShowResetAppModal();
+    }
+
+    private void About_Click(object sender, RoutedEventArgs e)
+    {
+        if (Window.GetWindow(this)?.DataContext is MainViewModel vm)
+            vm.OpenModal(ModalType.About);
     }
 
     private void OpenLog_Click(object sender, RoutedEventArgs e)
