@@ -30,7 +30,7 @@ public partial class SignInViewModel(IAccountSession session, IToastService toas
     // without opening anything.
     internal Action<string> OpenInBrowser { get; set; } = static url => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 
-    internal Action<string> CopyToClipboard { get; set; } = System.Windows.Clipboard.SetText;
+    internal Action<string> CopyToClipboard { get; set; } = static text => System.Windows.Clipboard.SetText(text);
 
     // The task behind Start, kept so a test can await the flow it started. Never null, so awaiting it
     // before Start is a no-op.

@@ -8,17 +8,6 @@ namespace BrabeVio.Tests.Account;
 
 public class AccountApiTests
 {
-    private static string Profile(string displayName) => Realm.Json(new
-    {
-        id = "6f1c2d3e-0000-4000-8000-000000000001",
-        username = "ana",
-        display_name = displayName,
-        email = "ana@example.org",
-        email_verified = true,
-        created_at = "2024-03-01T10:00:00Z",
-        last_seen_at = "2026-01-02T10:00:00Z",
-    });
-
     [Fact]
     public async Task Profile_is_read_and_renamed_as_the_signed_in_user()
     {
@@ -28,7 +17,7 @@ public class AccountApiTests
             if (r.Path != "/me") return (404, "");
             if (r.Method == "PATCH")
                 displayName = JsonDocument.Parse(r.Body).RootElement.GetProperty("display_name").GetString()!;
-            return (200, Profile(displayName));
+            return (200, SignedIn.Profile(displayName));
         });
 
         var me = await t.Api.GetMeAsync();
@@ -85,7 +74,7 @@ public class AccountApiTests
     public async Task A_401_refreshes_the_token_and_retries_once(int rejections, bool realmRefuses, AccountApiStatus expected)
     {
         var rejected = 0;
-        using var t = await SignedIn.StartAsync(_ => rejected++ < rejections ? (401, "") : (200, Profile("Ana")));
+        using var t = await SignedIn.StartAsync(_ => rejected++ < rejections ? (401, "") : (200, SignedIn.Profile("Ana")));
         if (realmRefuses) t.Realm.LiveRefresh.Clear();
 
         var result = await t.Api.GetMeAsync();

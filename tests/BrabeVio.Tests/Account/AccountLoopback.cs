@@ -1,66 +1,9 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using BrabeVio.Services;
 using BrabeVio.Services.Account;
 
 namespace BrabeVio.Tests.Account;
-
-/// <summary>One request as a loopback server saw it.</summary>
-internal sealed record SeenRequest(string Method, string Path, string? Auth, string Body)
-{
-    public string Form(string name) => System.Web.HttpUtility.ParseQueryString(Body)[name] ?? "";
-}
-
-/// <summary>An HttpListener on 127.0.0.1 that answers each request with what the test's handler returns.</summary>
-internal sealed class Loopback : IDisposable
-{
-    private readonly HttpListener _listener = new();
-    private readonly Func<SeenRequest, (int Status, string Body)> _handle;
-    public List<SeenRequest> Seen { get; } = new();
-    public Uri Base { get; }
-
-    public Loopback(Func<SeenRequest, (int Status, string Body)> handle)
-    {
-        _handle = handle;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Base = new Uri($"http://127.0.0.1:{port}/");
-        _listener.Prefixes.Add(Base.AbsoluteUri);
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
-    }
-
-    private async Task ServeAsync()
-    {
-        while (true)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception) { return; }
-
-            using var reader = new StreamReader(context.Request.InputStream);
-            var request = new SeenRequest(context.Request.HttpMethod, context.Request.Url!.AbsolutePath,
-                context.Request.Headers["Authorization"], await reader.ReadToEndAsync());
-            lock (Seen) Seen.Add(request);
-            (int Status, string Body) answer;
-            try { answer = _handle(request); }
-            catch (Exception ex) { answer = (599, ex.Message); }
-
-            context.Response.StatusCode = answer.Status;
-            var bytes = Encoding.UTF8.GetBytes(answer.Body);
-            context.Response.ContentType = "application/json";
-            context.Response.ContentLength64 = bytes.Length;
-            await context.Response.OutputStream.WriteAsync(bytes);
-            context.Response.Close();
-        }
-    }
-
-    public void Dispose() => _listener.Close();
-}
 
 /// <summary>The credential store, kept in memory.</summary>
 internal sealed class MemoryCredentials : ICredentialService
@@ -105,9 +48,15 @@ internal sealed class Realm : IDisposable
     public async Task<AccountSession> SignedInAsync(MemoryCredentials credentials)
     {
         var session = Session(credentials);
+        await SignInAsync(session);
+        return session;
+    }
+
+    /// <summary>A device sign-in of the session, which the realm grants at the first poll.</summary>
+    public static async Task SignInAsync(AccountSession session)
+    {
         var request = await session.BeginSignInAsync();
         await session.CompleteSignInAsync(request.Authorization);
-        return session;
     }
 
     private (int, string) Handle(SeenRequest r) => r.Path switch
@@ -161,6 +110,18 @@ internal sealed class SignedIn : IDisposable
     public AccountSession Session { get; private set; } = null!;
     public Loopback Server { get; private set; } = null!;
     public AccountApi Api { get; private set; } = null!;
+
+    /// <summary>The profile GET /me answers with.</summary>
+    public static string Profile(string displayName, string id = "6f1c2d3e-0000-4000-8000-000000000001") => Realm.Json(new
+    {
+        id,
+        username = "ana",
+        display_name = displayName,
+        email = "ana@example.org",
+        email_verified = true,
+        created_at = "2024-03-01T10:00:00Z",
+        last_seen_at = "2026-01-02T10:00:00Z",
+    });
 
     public static async Task<SignedIn> StartAsync(Func<SeenRequest, (int Status, string Body)> api)
     {

@@ -32,7 +32,7 @@ public class DiscPreflightTests
     [InlineData("second root sector", DiscPreflightOutcome.Ok, "SCUS-97124", true)]
     public void ReadsTheSerialOffTheImageOrSaysWhyNot(string kind, DiscPreflightOutcome outcome, string? serial, bool mayProceed)
     {
-        using var temp = new ImportTempFolder();
+        using var temp = new TempFolder();
         File.WriteAllBytes(temp["disc.iso"], Image(kind));
 
         var result = new DiscPreflight().Check(temp["disc.iso"], GameCatalog.Get(GameId.Valrelio1));

@@ -11,9 +11,9 @@ public class ImportJobTests
 {
     private static readonly GameInfo Valrelio1 = GameCatalog.Get(GameId.Valrelio1);
 
-    private static (SettingsService Settings, string Project) Setup(ImportTempFolder temp, byte[] disc, string compileKey)
+    private static (SettingsService Settings, string Project) Setup(TempFolder temp, byte[] disc, string compileKey)
     {
-        temp.PlaceExtractor(temp["runtime"]);
+        TestKit.PlaceStub("extractor.exe", temp["runtime"]);
         File.WriteAllBytes(temp["disc.iso"], disc);
         var service = new SettingsService(temp["appdata"]);
         var settings = service.Load();
@@ -28,7 +28,7 @@ public class ImportJobTests
     [Fact]
     public async Task ImportExtractsDecompilesCompilesAndStampsTheBuild_ThenACompileRebuildRestamps()
     {
-        using var temp = new ImportTempFolder();
+        using var temp = new TempFolder();
         var (settings, project) = Setup(temp, IsoImage.Disc("SCUS_971.24"), "c1");
         var toasts = new ToastRecorder();
         var runner = new DiscImportRunner(settings, new DiscImportService(new ProcessRunner()), toasts, new ListLogs());
@@ -64,7 +64,7 @@ public class ImportJobTests
     [Fact]
     public async Task AWrongGameDiscIsRefusedBeforeTheExtractorRuns()
     {
-        using var temp = new ImportTempFolder();
+        using var temp = new TempFolder();
         var (settings, project) = Setup(temp, IsoImage.Disc("SCUS_972.65"), "c1");
         var toasts = new ToastRecorder();
         var runner = new DiscImportRunner(settings, new DiscImportService(new ProcessRunner()), toasts, new ListLogs());
@@ -80,7 +80,7 @@ public class ImportJobTests
     [Fact]
     public async Task ASerialTheLauncherDoesNotListIsLeftToTheExtractorWhichRefusesIt()
     {
-        using var temp = new ImportTempFolder();
+        using var temp = new TempFolder();
         var (settings, project) = Setup(temp, IsoImage.Disc("SLUS_209.99"), "c1");
         var request = DiscImportRequest.From(settings.Load(), GameId.Valrelio1);
 

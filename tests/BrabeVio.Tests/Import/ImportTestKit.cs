@@ -1,10 +1,5 @@
 using System.Buffers.Binary;
-using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Text;
-using BrabeVio.Models;
-using BrabeVio.Models.Games;
-using BrabeVio.Services;
 
 namespace BrabeVio.Tests.Import;
 
@@ -89,58 +84,4 @@ internal static class IsoImage
         BinaryPrimitives.WriteInt32LittleEndian(at, value);
         BinaryPrimitives.WriteInt32BigEndian(at[4..], value);
     }
-}
-
-/// <summary>A folder under the temp path, removed afterwards.</summary>
-internal sealed class ImportTempFolder : IDisposable
-{
-    public string Path { get; } = Directory.CreateDirectory(
-        System.IO.Path.Combine(System.IO.Path.GetTempPath(), "brabevio-import-" + Guid.NewGuid().ToString("N"))).FullName;
-
-    public string this[string name] => System.IO.Path.Combine(Path, name);
-
-    /// <summary>The extractor stand-in, copied where the launcher looks for the runtime's own.</summary>
-    public void PlaceExtractor(string runtimeDirectory)
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(System.IO.Path.Combine(dir.FullName, "stubs", "extractor.exe")))
-            dir = dir.Parent ?? throw new FileNotFoundException("stubs/extractor.exe above " + AppContext.BaseDirectory);
-        Directory.CreateDirectory(runtimeDirectory);
-        var target = System.IO.Path.Combine(runtimeDirectory, "extractor.exe");
-        File.Copy(System.IO.Path.Combine(dir.FullName, "stubs", "extractor.exe"), target);
-        if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(target, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-    }
-
-    public void Dispose() => Directory.Delete(Path, recursive: true);
-}
-
-/// <summary>Toasts kept as (type, title, detail), off the WPF dispatcher.</summary>
-internal sealed class ToastRecorder : IToastService
-{
-    public List<(ToastType Type, string Title, string? Detail)> Shown { get; } = [];
-    public ObservableCollection<Toast> Toasts { get; } = [];
-    public event Action<Guid>? DismissAnimating { add { } remove { } }
-    public void Success(string title, string? detail = null) => Shown.Add((ToastType.Success, title, detail));
-    public void Error(string title, string? detail = null) => Shown.Add((ToastType.Error, title, detail));
-    public void Warning(string title, string? detail = null) => Shown.Add((ToastType.Warning, title, detail));
-    public void Info(string title, string? detail = null) => Shown.Add((ToastType.Info, title, detail));
-    public void Show(Toast toast) => Shown.Add((toast.Type, toast.Title, toast.Detail));
-    public void Dismiss(Guid id) { }
-    public void RemoveImmediate(Guid id) { }
-}
-
-/// <summary>Logs as plain lists: the launcher's own log posts to the WPF dispatcher.</summary>
-internal sealed class ListLogs : ILauncherLogs, ILauncherLog
-{
-    public ObservableCollection<string> Lines { get; } = [];
-    public event Action<GameId>? ContentChanged { add { } remove { } }
-    public event PropertyChangedEventHandler? PropertyChanged { add { } remove { } }
-    public ILauncherLog For(GameId game) => this;
-    public IReadOnlyList<string> Snapshot() { lock (Lines) return Lines.ToArray(); }
-    public bool HasContent => Lines.Count > 0;
-    public string Text => string.Join("\n", Snapshot());
-    public void BeginSection(string title) => Append(title);
-    public void Append(string line) { lock (Lines) Lines.Add(line); }
-    public void Clear() { lock (Lines) Lines.Clear(); }
 }

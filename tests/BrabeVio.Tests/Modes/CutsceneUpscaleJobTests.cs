@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Text.Json;
-using BrabeVio.Helpers;
 using BrabeVio.Models;
 using BrabeVio.Models.Games;
 using BrabeVio.Services;
@@ -26,7 +25,7 @@ public sealed class CutsceneUpscaleJobTests : IDisposable
         {
             ["ffmpeg.exe"] = "#!/bin/sh\nexec ffmpeg \"$@\"\n"u8.ToArray(),
             ["ffprobe.exe"] = "#!/bin/sh\nexec ffprobe \"$@\"\n"u8.ToArray(),
-            ["realesrgan-ncnn-vulkan.exe"] = File.ReadAllBytes(Stub("realesrgan-ncnn-vulkan.exe")),
+            ["realesrgan-ncnn-vulkan.exe"] = File.ReadAllBytes(TestKit.Stub("realesrgan-ncnn-vulkan.exe")),
             ["models/realesr-animevideov3-x4.param"] = "7767517\n"u8.ToArray(),
             ["models/realesr-animevideov3-x4.bin"] = new byte[64],
         };
@@ -75,29 +74,11 @@ public sealed class CutsceneUpscaleJobTests : IDisposable
         Assert.Single(upscale.Plan(current, GameId.ValrelioX).Pending);
     }
 
-    private static string Stub(string name)
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "stubs", name)))
-                return Path.Combine(dir.FullName, "stubs", name);
-        throw new FileNotFoundException($"stubs/{name} not found above {AppContext.BaseDirectory}");
-    }
-
     private static (int Exit, string Output) Run(string program, params string[] arguments)
     {
         using var process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true })!;
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return (process.ExitCode, output);
-    }
-
-    /// <summary>Sends the launcher's fixed feed URLs to the loopback feed instead.</summary>
-    private sealed class ToFeed(Uri feed) : DelegatingHandler(new HttpClientHandler())
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            request.RequestUri = new Uri(feed, LauncherEndpoints.Site.MakeRelativeUri(request.RequestUri!));
-            return base.SendAsync(request, ct);
-        }
     }
 }

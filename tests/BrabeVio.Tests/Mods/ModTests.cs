@@ -1,7 +1,4 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using BrabeVio.Services;
 
 namespace BrabeVio.Tests.Mods;
@@ -42,27 +39,12 @@ public sealed class ModTests : IDisposable
     [InlineData(200, "<html>not json</html>", null)]
     public async Task The_mod_manifest_is_read_from_the_server(int status, string body, int? count)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var server = new HttpListener();
-        server.Prefixes.Add($"http://127.0.0.1:{port}/");
-        server.Start();
-        var served = Task.Run(async () =>
-        {
-            var context = await server.GetContextAsync();
-            context.Response.StatusCode = status;
-            var bytes = Encoding.UTF8.GetBytes(body);
-            await context.Response.OutputStream.WriteAsync(bytes);
-            context.Response.Close();
-            return context.Request.Url!.AbsolutePath;
-        });
+        using var server = new Loopback(_ => (status, body));
         var api = new ApiService(new HttpClient());
 
-        var manifest = await api.GetModManifestAsync($"http://127.0.0.1:{port}/client/mods.json");
+        var manifest = await api.GetModManifestAsync(server.Url("client/mods.json"));
 
-        Assert.Equal("/client/mods.json", await served);
+        Assert.Equal("/client/mods.json", server.Seen.Single().Path);
         Assert.Equal(count, manifest?.Mods.Count);
         if (count is not null)
             Assert.Equal(("cool", "Cool Mod", "1.1", "https://mods.invalid/cool.zip"),

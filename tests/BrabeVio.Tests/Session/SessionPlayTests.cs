@@ -1,42 +1,29 @@
 using System.Diagnostics;
+using System.Text.Json;
 using BrabeVio.Models;
 using BrabeVio.Models.Games;
 using BrabeVio.Models.Session;
 using BrabeVio.Services;
-using BrabeVio.Services.Account;
 using BrabeVio.Services.Session;
+using BrabeVio.Tests.Account;
+using static BrabeVio.Tests.TestKit;
 
 namespace BrabeVio.Tests.Session;
 
 /// <summary>
 /// The play job on the stand-in runtime (stubs/gk.exe), then the upload of what it queued.
 /// SessionMonitor hops to the WPF dispatcher, which the test host lacks, so the journal is
-/// followed by the reader it builds, joined the way Begin and EndAsync join it.
+/// followed by the reader it builds, joined the way Begin and EndAsync join it. The upload goes
+/// through AccountApi, signed in at a loopback realm, to a loopback account API.
 /// </summary>
 public class SessionPlayTests
 {
-    static string StubGk()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-        {
-            var stub = Path.Combine(dir.FullName, "stubs", GameService.GameExe);
-            if (File.Exists(stub)) return stub;
-        }
-        throw new FileNotFoundException("stubs/gk.exe is not above the test folder");
-    }
-
-    static async Task Until(Func<bool> done)
-    {
-        for (var waited = Stopwatch.StartNew(); !done(); await Task.Delay(50))
-            Assert.True(waited.Elapsed < TimeSpan.FromSeconds(20), "timed out");
-    }
-
     [Fact]
     public async Task LaunchedGameIsFollowedToALiveStatusAndItsEndIsCreditedAndQueued()
     {
-        using var temp = new TempDir();
+        using var temp = new TempFolder();
         var runtime = Directory.CreateDirectory(Path.Combine(temp.Path, "runtime")).FullName;
-        File.Copy(StubGk(), Path.Combine(runtime, GameService.GameExe));
+        PlaceStub(GameService.GameExe, runtime);
         var localAppData = Environment.GetEnvironmentVariable("LOCALAPPDATA");
         Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(temp.Path, "local"));
         var games = new GameService { AppDataDirectory = Path.Combine(temp.Path, "data") };
@@ -80,8 +67,9 @@ public class SessionPlayTests
             Assert.Equal(entry.PlayTimeSeconds, entry.LastSession!.Seconds);
             Assert.Equal(SessionActivity.Title, entry.LastSession.LastStatus!.Activity);
 
+            using var account = await SignedIn.StartAsync(_ => (200, SignedIn.Profile("Ana")));
             var outbox = new SessionOutbox(Path.Combine(temp.Path, "data"));
-            var uploader = new SessionUploader(outbox, new SignedInSession(), new RecordingAccountApi(), logs, () => GameId.ValrelioX, "desk");
+            var uploader = new SessionUploader(outbox, account.Session, account.Api, logs, () => GameId.ValrelioX, "desk");
             Assert.True(await uploader.QueueAsync(record.Game, record.StartedUtc, exitUtc, entry.LastSession.Seconds, reader.Snapshot.Sid));
             var queued = Assert.Single(outbox.Pending()).Session.Session;
             Assert.Equal((reader.Snapshot.Sid, "jakx", entry.PlayTimeSeconds), (queued.Sid, queued.Game, queued.Seconds));
@@ -95,55 +83,70 @@ public class SessionPlayTests
         }
     }
 
+    /// <summary>The account API: GET /me names the account, POST /me/sessions gets the given status.</summary>
+    static Task<SignedIn> AccountAsync(Func<string> account, int posted = 201) => SignedIn.StartAsync(r => r switch
+    {
+        { Method: "GET", Path: "/me" } => (200, SignedIn.Profile("Ana", account())),
+        { Method: "POST", Path: "/me/sessions" } => (posted, posted < 300 ? "" : """{"error":"said no"}"""),
+        _ => (404, ""),
+    });
+
+    static List<SessionReport> Posted(SignedIn t)
+    {
+        lock (t.Server.Seen)
+            return [.. t.Server.Seen.Where(r => r.Method == "POST").Select(r => JsonSerializer.Deserialize<SessionReport>(r.Body)!)];
+    }
+
     [Fact]
     public async Task QueuedSessionsAreUploadedForTheirAccountAndLeaveTheQueue()
     {
-        using var temp = new TempDir();
+        using var temp = new TempFolder();
+        var account = "6f1c2d3e-0000-4000-8000-000000000001";
+        using var t = await AccountAsync(() => account);
         var outbox = new SessionOutbox(temp.Path);
-        var account = new SignedInSession();
-        var api = new RecordingAccountApi();
-        var uploader = new SessionUploader(outbox, account, api, new ListLogs(), () => GameId.Valrelio1, "desk");
+        var uploader = new SessionUploader(outbox, t.Session, t.Api, new ListLogs(), () => GameId.Valrelio1, "desk");
         var start = new DateTime(2026, 1, 2, 10, 0, 0, DateTimeKind.Utc);
 
         Assert.True(await uploader.QueueAsync(GameId.Valrelio1, start, start.AddSeconds(90), 90, "sid-a"));
         Assert.True(await uploader.QueueAsync(GameId.Valrelio2, start, start.AddSeconds(60), 60, null!));
         // Another account signs in: what the first one played waits for it.
-        var first = api.Account;
-        api.Account = Guid.NewGuid();
-        account.Raise(true);
+        var first = account;
+        account = "6f1c2d3e-0000-4000-8000-000000000002";
+        await Realm.SignInAsync(t.Session);
         await uploader.UploadAsync();
-        Assert.Empty(api.Posted);
+        Assert.Empty(Posted(t));
 
-        api.Account = first;
-        account.Raise(true);
+        account = first;
+        await Realm.SignInAsync(t.Session);
         await uploader.UploadAsync();
-        Assert.Equal(["sid-a", "valrelio2"], api.Posted.Select(p => p.Sid.StartsWith(SessionReport.LauncherSidPrefix) ? p.Game : p.Sid));
-        Assert.Equal(new SessionReport("sid-a", "valrelio1", start, start.AddSeconds(90), 90, "desk"), api.Posted[0]);
+        var posted = Posted(t);
+        Assert.Equal(["sid-a", "valrelio2"], posted.Select(p => p.Sid.StartsWith(SessionReport.LauncherSidPrefix) ? p.Game : p.Sid));
+        Assert.Equal(new SessionReport("sid-a", "valrelio1", start, start.AddSeconds(90), 90, "desk"), posted[0]);
         Assert.Empty(outbox.Pending());
 
-        account.IsSignedIn = false;
+        await t.Session.SignOutAsync();
         Assert.False(await uploader.QueueAsync(GameId.Valrelio1, start, start, 5, "sid-b"));
         Assert.Empty(outbox.Pending());
     }
 
     [Theory]
-    [InlineData(SessionPostStatus.Created, 0, 2)]
-    [InlineData(SessionPostStatus.Repeat, 0, 2)]
-    [InlineData(SessionPostStatus.Refused, 0, 2)]
-    [InlineData(SessionPostStatus.SignInRequired, 2, 1)]
-    [InlineData(SessionPostStatus.Failed, 2, 1)]
-    public async Task TheQueueKeepsWhatTheServerDidNotTakeOrRefuse(SessionPostStatus answer, int kept, int posts)
+    [InlineData(201, 0, 2)] // Created
+    [InlineData(409, 0, 2)] // Repeat
+    [InlineData(422, 0, 2)] // Refused
+    [InlineData(401, 2, 1)] // SignInRequired, after a refreshed token was refused too
+    [InlineData(503, 2, 1)] // Failed
+    public async Task TheQueueKeepsWhatTheServerDidNotTakeOrRefuse(int answer, int kept, int posts)
     {
-        using var temp = new TempDir();
+        using var temp = new TempFolder();
+        using var t = await AccountAsync(() => "6f1c2d3e-0000-4000-8000-000000000001", answer);
         var outbox = new SessionOutbox(temp.Path);
-        var api = new RecordingAccountApi { Answer = _ => answer };
-        var uploader = new SessionUploader(outbox, new SignedInSession(), api, new ListLogs(), () => GameId.Valrelio1, "desk");
+        var uploader = new SessionUploader(outbox, t.Session, t.Api, new ListLogs(), () => GameId.Valrelio1, "desk");
         await uploader.QueueAsync(GameId.Valrelio1, DateTime.UtcNow, DateTime.UtcNow, 10, "one");
         await uploader.QueueAsync(GameId.Valrelio1, DateTime.UtcNow, DateTime.UtcNow, 20, "two");
 
         await uploader.UploadAsync();
 
-        Assert.Equal(posts, api.Posted.Count);
+        Assert.Equal(posts, Posted(t).Select(p => p.Sid).Distinct().Count());
         Assert.Equal(kept, outbox.Pending().Count);
     }
 }

@@ -63,7 +63,7 @@ public class SessionRulesTests
         Assert.Equal(kept == "stale", snapshot.EndSeen);
     }
 
-    static (SessionJournalReader, List<string>, string) Reader(TempDir temp)
+    static (SessionJournalReader, List<string>, string) Reader(TempFolder temp)
     {
         var file = Path.Combine(temp.Path, "1.jsonl");
         var log = new List<string>();
@@ -73,7 +73,7 @@ public class SessionRulesTests
     [Fact]
     public void TheReaderSkipsWhatIsNotAJournalLine()
     {
-        using var temp = new TempDir();
+        using var temp = new TempFolder();
         var (reader, log, file) = Reader(temp);
         File.WriteAllText(file,
             "{\"t\":0,\"ev\":\"session-start\",\"sid\":\"s\",\"v\":1,\"pid\":1,\"game\":\"jakx\"}\r\n" +
@@ -102,7 +102,7 @@ public class SessionRulesTests
     [InlineData("{\"t\":9,\"ev\":\"session-e", false)]
     public void ALastLineWithoutItsLfIsJudgedOnceTheGameIsGone(string tail, bool taken)
     {
-        using var temp = new TempDir();
+        using var temp = new TempFolder();
         var (reader, log, file) = Reader(temp);
         File.WriteAllText(file, "{\"t\":0,\"ev\":\"session-start\",\"sid\":\"s\",\"v\":1,\"pid\":1}\n" + tail);
 
