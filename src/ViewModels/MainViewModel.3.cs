@@ -867,7 +867,8 @@ public partial class MainViewModel : ViewModelBase
 
         _appSettings = _settings.Load();
         var installPath = _appSettings.InstallPath;
-        _runIsInstall ??= !_game.IsClientInstalled(_appSettings.RuntimeDirectory);
+        // A resumed run keeps the register it started in.
+        var isInstall = _runIsInstall ?? !_game.IsClientInstalled(_appSettings.RuntimeDirectory);
 
         var carry = CarryOver(_settings.LoadDownloadState(), manifest.Version);
         var state = carry.State;
@@ -878,7 +879,7 @@ public partial class MainViewModel : ViewModelBase
 
         // An install into a folder that already holds some of its files asks once before
         // replacing them; an update replaces files by design.
-        if (_runIsInstall == true && !_overwriteConfirmed)
+        if (isInstall && !_overwriteConfirmed)
         {
             var existing = todo.Count(f => File.Exists(
                 Path.Combine(installPath, f.Path.Replace('/', Path.DirectorySeparatorChar))));
@@ -890,8 +891,9 @@ public partial class MainViewModel : ViewModelBase
             }
         }
 
+        _runIsInstall = isInstall;
         var log = Log;
-        log.BeginSection(_runIsInstall == true ? "Install" : "Update");
+        log.BeginSection(isInstall ? "Install" : "Update");
         foreach (var note in carry.Notes)
             log.Append(note);
 
@@ -968,7 +970,7 @@ public partial class MainViewModel : ViewModelBase
             _downloadErrorMessage = ex.Message;
             IsDownloading = false;
             _discord.SetBrowsing();
-            _toast.Error(_runIsInstall == true ? "Install failed" : "Update failed", ex.Message);
+            _toast.Error(isInstall ? "Install failed" : "Update failed", ex.Message);
             UpdateBottomBar();
             return;
         }
@@ -983,7 +985,6 @@ public partial class MainViewModel : ViewModelBase
         _settings.SaveDownloadState(new DownloadState { CurrentVersion = manifest.Version, Completed = state.Completed });
 
         log.Append($"Downloaded {todo.Count} files in {DurationFormat.Format(clock.Elapsed)}");
-        var installed = _runIsInstall == true;
         _pendingUpdates = null;
         _lastCheckedVersion = manifest.Version;
         _runIsInstall = null;
@@ -993,7 +994,7 @@ public partial class MainViewModel : ViewModelBase
         BottomBar.DownloadDetail = "";
         BottomBar.DownloadProgress = 0;
         _discord.SetBrowsing();
-        _toast.Success(installed ? "Runtime installed" : "Update complete", $"v{manifest.Version} is ready to play.");
+        _toast.Success(isInstall ? "Runtime installed" : "Update complete", $"v{manifest.Version} is ready to play.");
         UpdateBottomBar();
     }
 
