@@ -47,23 +47,6 @@ public sealed class SessionPresence
         => new(GameCatalog.Get(game).Title, Describe(status), startUtc);
 
     /// <summary>The second line: what the session's status says, or nothing when it says nothing more than running.</summary>
-    private static string? Describe(SessionStatus status) => status.Activity switch
-    {
-        SessionActivity.Starting => "Starting up",
-        SessionActivity.Title => "At the title screen",
-        SessionActivity.Menus => "In the menus",
-        SessionActivity.Loading => status.Level is { } level ? $"Loading {level}" : "Loading",
-        SessionActivity.Playing => status.Level is { } level ? $"In {level}" : "Playing",
-        SessionActivity.Cutscene => "Watching a cutscene",
-        SessionActivity.Racing => Race("Racing", status),
-        SessionActivity.Finished => Race(status.Result is { } result ? $"Finished a race: {result}" : "Finished a race", status),
-        _ => null,
-    };
-
-    // For example "Racing (deathmatch) on a track, 4 players".
-    private static string Race(string what, SessionStatus status)
-        => what
-           + (SessionStatus.ModeName(status.Mode) is { } mode ? $" ({mode})" : "")
-           + (status.Track is { } track ? $" on {track}" : "")
-           + (status.Players is { } players ? $", {players} players" : "");
+    private static string? Describe(SessionStatus status) =>
+        status.Activity is SessionActivity.Running or SessionActivity.Ended ? null : SessionText.Activity(status);
 }
