@@ -18,7 +18,7 @@ public partial class BottomBarViewModel : ViewModelBase
     [ObservableProperty] private BottomBarState _state = BottomBarState.Checking;
 
     // ---- download state (also drives the inline progress bar) ----
-    [ObservableProperty] private double _downloadProgress;     // 0..1 when not indeterminate
+    [ObservableProperty] private double _downloadProgress;     // 0..100 when not indeterminate
     [ObservableProperty] private string _downloadText = "";    // "Downloading 312 MB at 4.2 MB/s"
     [ObservableProperty] private string _downloadDetail = "";  // "1,204 / 3,870 files"
     [ObservableProperty] private string _downloadSpeed = "";   // "4.2 MB/s" (indeterminate states)
