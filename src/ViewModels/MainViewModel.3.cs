@@ -989,13 +989,19 @@ public partial class MainViewModel : ViewModelBase
         _lastCheckedVersion = manifest.Version;
         _runIsInstall = null;
         IsDownloading = false;
+        ClearDownloadBar();
+        _discord.SetBrowsing();
+        _toast.Success(isInstall ? "Runtime installed" : "Update complete", $"v{manifest.Version} is ready to play.");
+        UpdateBottomBar();
+    }
+
+    /// <summary>Empties the bar's download fields once a run is over.</summary>
+    private void ClearDownloadBar()
+    {
         BottomBar.DownloadText = "";
         BottomBar.DownloadSpeed = "";
         BottomBar.DownloadDetail = "";
         BottomBar.DownloadProgress = 0;
-        _discord.SetBrowsing();
-        _toast.Success(isInstall ? "Runtime installed" : "Update complete", $"v{manifest.Version} is ready to play.");
-        UpdateBottomBar();
     }
 
     /// <summary>A file of the run that did not download, worded for the bar.</summary>
@@ -1032,10 +1038,7 @@ public partial class MainViewModel : ViewModelBase
 
         // Reset bottom bar immediately — InitializeAsync may detect pending updates and set
         // DownloadAvailable instead of leaving the download state cleared.
-        BottomBar.DownloadText = "";
-        BottomBar.DownloadSpeed = "";
-        BottomBar.DownloadDetail = "";
-        BottomBar.DownloadProgress = 0;
+        ClearDownloadBar();
         _pendingUpdates = null;
         _runIsInstall = null;
         UpdateBottomBar();
@@ -1077,10 +1080,7 @@ public partial class MainViewModel : ViewModelBase
         IsDownloading = false;
         IsPaused = false;
 
-        BottomBar.DownloadText = "";
-        BottomBar.DownloadSpeed = "";
-        BottomBar.DownloadDetail = "";
-        BottomBar.DownloadProgress = 0;
+        ClearDownloadBar();
         // Snapshot before the reset: the remove step needs the pending list, but the
         // bar shouldn't keep carrying it after the cancel.
         var confirmedRemove = _pendingUpdates;
