@@ -982,7 +982,7 @@ public partial class MainViewModel : ViewModelBase
         settings.RuntimeBuildKeys = manifest.Games;
         _settings.Save(settings);
         _appSettings = settings;
-        _settings.SaveDownloadState(new DownloadState { CurrentVersion = manifest.Version, Completed = state.Completed });
+        _settings.SaveDownloadState(new DownloadState { CurrentVersion = manifest.Version });
 
         log.Append($"Downloaded {todo.Count} files in {DurationFormat.Format(clock.Elapsed)}");
         _pendingUpdates = null;

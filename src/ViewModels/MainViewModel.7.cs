@@ -25,9 +25,10 @@ public partial class MainViewModel : ViewModelBase
             return $"{file.Path} did not match the v{manifest} manifest";
         }
 
-        // Every failure other than a hash mismatch, whatever its exception type, takes this
-        // wording.
-        return $"{file.Path} answered 404 under the v{manifest} manifest";
+        // Only an answer of 404 reads as one; any other failure gives its own message.
+        if (why is HttpRequestException { StatusCode: System.Net.HttpStatusCode.NotFound })
+            return $"{file.Path} answered 404 under the v{manifest} manifest";
+        return $"{file.Path} could not be downloaded under the v{manifest} manifest: {why.Message}";
     }
 
     /// <summary>

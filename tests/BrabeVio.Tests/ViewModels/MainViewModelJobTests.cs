@@ -185,10 +185,30 @@ public sealed class MainViewModelJobTests
         Assert.Equal([("files/data/a.bin", null), ("files/gk.exe", null), ("files/gk.exe", $"bytes={resumeFrom}-")], l.FileRequests);
         var settings = l.Settings.Load();
         Assert.Equal(("2.1", new GameBuildKeys("d1", "c1")), (settings.RuntimeVersion, settings.RuntimeBuildKeys!["jakx"]));
+        // A finished run leaves its version and nothing counted as done or in flight.
         var state = l.Settings.LoadDownloadState();
-        Assert.Equal(("2.1", null), (state.CurrentVersion, state.InProgressFile));
-        Assert.Equal(manifest.Files.ToDictionary(f => f.Path, f => f.Sha256), state.Completed);
+        Assert.Equal(("2.1", null, 0), (state.CurrentVersion, state.InProgressFile, state.Completed.Count));
         Assert.Contains((ToastType.Success, "Runtime installed", "v2.1 is ready to play."), l.Toasts.Shown);
+    }
+
+    [Fact]
+    public async Task After_a_finished_install_an_install_into_a_new_empty_folder_fetches_every_file()
+    {
+        using var l = new Launcher();
+        l.Publish((GameService.GameExe, Runtime), ("data/a.bin", Data));
+        await l.Ui(() => l.Vm.InitializeAsync());
+        await l.Press();
+        await l.Ui(() => l.Vm.ConfirmInstallCommand.ExecuteAsync(null));
+        var settings = l.Settings.Load();
+        settings.InstallPath = l.Temp["moved"];
+        l.Settings.Save(settings);
+
+        await l.Ui(() => l.Vm.InitializeAsync());
+        await l.Press();
+        await l.Ui(() => l.Vm.ConfirmInstallCommand.ExecuteAsync(null));
+
+        Assert.Equal(Runtime, File.ReadAllBytes(Path.Combine(l.Temp["moved"], "gk.exe")));
+        Assert.Equal(4, l.FileRequests.Count);
     }
 
     [Fact]

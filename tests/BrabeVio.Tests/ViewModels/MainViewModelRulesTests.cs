@@ -38,14 +38,15 @@ public sealed class MainViewModelRulesTests
     }
 
     [Theory]
-    [InlineData(true, "gk.exe did not match the v2.1 manifest")]
-    [InlineData(false, "gk.exe answered 404 under the v2.1 manifest")]
-    public void A_file_that_did_not_download_is_worded_by_why(bool hashMismatch, string said)
+    [InlineData(null, "gk.exe did not match the v2.1 manifest")]
+    [InlineData(HttpStatusCode.NotFound, "gk.exe answered 404 under the v2.1 manifest")]
+    [InlineData(HttpStatusCode.InternalServerError, "gk.exe could not be downloaded under the v2.1 manifest: Download failed (gk.exe)")]
+    public void A_file_that_did_not_download_is_worded_by_why(HttpStatusCode? answer, string said)
     {
         var file = new ManifestFile("gk.exe", 1, new string('0', 64));
-        Exception why = hashMismatch
+        Exception why = answer is null
             ? new DownloadHashMismatchException(file, new string('1', 64))
-            : new HttpRequestException("Download failed: 404 Not Found (gk.exe)", null, HttpStatusCode.NotFound);
+            : new HttpRequestException("Download failed (gk.exe)", null, answer);
 
         Assert.Equal(said, MainViewModel.DescribeManifestFileFailure(file, why, "2.1"));
     }
