@@ -31,9 +31,9 @@ public sealed class ChangelogEntryViewModel
 public sealed class ChangelogChangeViewModel
 {
     /// <summary>
-    /// A change is either signed or plain. When Lead is present the item text is dropped and Plain
-    /// is empty. When Lead is absent, Lead becomes the empty string and the text goes to Plain, so
-    /// the template never binds null for Lead.
+    /// A change is either scoped or plain. A scoped change's Lead is its scope and a space, so the
+    /// text follows it on the line; a plain one's Lead is the empty string, so the template never
+    /// binds null for Lead. Plain always carries the change's text.
     /// </summary>
     public ChangelogChangeViewModel(ChangelogChange change)
     {
@@ -41,14 +41,14 @@ public sealed class ChangelogChangeViewModel
         // The badge text is computed once here, so a later edit to the section would not update
         // it.
         Badge = ChangelogSections.BadgeText(change.Section);
-        Lead = change.Lead ?? "";
-        Plain = change.Lead is null ? change.Text : "";
+        Lead = change.Lead is null ? "" : change.Lead + " ";
+        Plain = change.Text;
     }
 
     public string Section { get; }
     public string Badge { get; }
-    /// <summary>Bold handle (author/crew) of signed entries, e.g. the handle in "handle — text".</summary>
+    /// <summary>Bold scope of a scoped change, e.g. "ui: " for "**ui:** fix"; empty for a plain one.</summary>
     public string Lead { get; }
-    /// <summary>Item text only for the plain style; empty when <see cref="Lead"/> carries the handle.</summary>
+    /// <summary>The change's text, shown after <see cref="Lead"/>.</summary>
     public string Plain { get; }
 }

@@ -264,7 +264,7 @@ public partial class MainViewModel : ViewModelBase
         : $"What's new in v{WhatsNew.Normalize(WhatsNewEntry.Version)}";
 
     /// <summary>
-    /// The card body's prose lines: the leads of the entry's changes, capped at four.
+    /// The card body's prose lines: the entry's changes, each with its scope, capped at four.
     /// Empty when there is no entry.
     /// </summary>
     public IReadOnlyList<string> WhatsNewLines
@@ -272,11 +272,11 @@ public partial class MainViewModel : ViewModelBase
         get
         {
             var entry = WhatsNewEntry;
-            // At most four lines; a change without a Lead falls back to its full Text, and a null
+            // At most four lines, each the change's scope (when it has one) and its text; a null
             // entry yields an empty list rather than null so bindings never see null.
             return entry?.Changes
                     .Take(4)
-                    .Select(c => c.Lead ?? c.Text)
+                    .Select(c => c.Lead is null ? c.Text : $"{c.Lead} {c.Text}")
                     .ToList()
                 ?? [];
         }

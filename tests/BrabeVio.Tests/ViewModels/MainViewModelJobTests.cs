@@ -298,7 +298,7 @@ public sealed class MainViewModelJobTests
     }
 
     [Theory]
-    [InlineData("## v2.1 - 2026-01-02\n### Runtime\n- faster loads\n", null, "2.1")]
+    [InlineData("## v2.1 - 2026-01-02\n### Runtime\n- **account:** sign-in keeps you signed in\n- faster loads\n", null, "2.1")]
     [InlineData("# Changelog\n", MainViewModel.NoChangelogPublished, null)]
     [InlineData(null, MainViewModel.NoChangelogPublished, null)]
     [InlineData("refused", MainViewModel.ChangelogUnreachable, null)]
@@ -313,6 +313,9 @@ public sealed class MainViewModelJobTests
         Assert.Equal((ModalType.Changelog, (int)ChangelogKind.Runtime, false),
             (l.Vm.ActiveModal, l.Vm.ChangelogTabIndex, l.Vm.IsLoadingChangelog));
         Assert.Equal((message, version), (l.Vm.ChangelogMessage, l.Vm.CurrentChangelogEntry?.Version));
+        // A scoped change shows its scope, then its text; a plain one its text alone.
+        Assert.Equal(version is null ? [] : [("account: ", "sign-in keeps you signed in"), ("", "faster loads")],
+            l.Vm.CurrentChangelogEntry?.Changes.Select(c => (c.Lead, c.Plain)) ?? []);
         Assert.Equal(served == "refused",
             l.Logs.For(GameId.ValrelioX).Snapshot().Any(line => line.Contains("client/changelog.md could not be fetched")));
     }
@@ -322,14 +325,14 @@ public sealed class MainViewModelJobTests
     {
         using var l = new Launcher();
         l.Feed.Serve("client/launcher/changelog.md", Encoding.UTF8.GetBytes(
-            $"## Unreleased\n### Launcher\n- next\n## v{BuildVersion.Current} - 2026-01-02\n### Launcher\n- one\n- two\n- three\n- four\n- five\n" +
+            $"## Unreleased\n### Launcher\n- next\n## v{BuildVersion.Current} - 2026-01-02\n### Launcher\n- **account:** one\n- two\n- three\n- four\n- five\n" +
             "## v0.0.1 - 2025-01-02\n### Launcher\n- old\n"));
 
         await l.Ui(l.Vm.LoadWhatsNewAsync);
 
         Assert.True(l.Vm.WhatsNewVisible);
         Assert.Equal($"What's new in v{BuildVersion.Current}", l.Vm.WhatsNewTitle);
-        Assert.Equal(["one", "two", "three", "four"], l.Vm.WhatsNewLines);
+        Assert.Equal(["account: one", "two", "three", "four"], l.Vm.WhatsNewLines);
 
         await l.Ui(() => l.Vm.DismissWhatsNewCommand.Execute(null));
         await l.Ui(l.Vm.LoadWhatsNewAsync);
