@@ -18,9 +18,13 @@ namespace BrabeVio.Tests.Session;
 /// </summary>
 public class SessionPlayTests
 {
-    [Fact]
-    public async Task LaunchedGameIsFollowedToALiveStatusAndItsEndIsCreditedAndQueued()
+    [Theory]
+    // The level-only games read the level load the others ignore after their title.
+    [InlineData(GameId.ValrelioX, SessionActivity.Title, null)]
+    [InlineData(GameId.Valrelio1, SessionActivity.Playing, "stand-in")]
+    public async Task LaunchedGameIsFollowedToALiveStatusAndItsEndIsCreditedAndQueued(GameId game, SessionActivity live, string? level)
     {
+        var name = GameCatalog.Get(game).RuntimeName;
         using var temp = new TempFolder();
         var runtime = Directory.CreateDirectory(Path.Combine(temp.Path, "runtime")).FullName;
         PlaceStub(GameService.GameExe, runtime);
@@ -32,9 +36,9 @@ public class SessionPlayTests
             var settings = new AppSettings { InstallPath = runtime };
             var output = new List<string>();
             games.GameOutput += line => { lock (output) output.Add(line); };
-            games.LaunchGame(GameLaunchRequest.From(settings, GameId.ValrelioX));
+            games.LaunchGame(GameLaunchRequest.From(settings, game));
             var record = games.RunningRecord!;
-            Assert.Equal(GameId.ValrelioX, games.RunningGame);
+            Assert.Equal(game, games.RunningGame);
             Assert.StartsWith(Path.Combine(temp.Path, "local", "Talsabex", "session"), record.JournalPath);
 
             var logs = new ListLogs();
@@ -45,8 +49,9 @@ public class SessionPlayTests
             using var exited = new CancellationTokenSource();
             var follow = Task.Run(() => reader.RunAsync(exited.Token));
 
-            await Until(() => SessionState.Of(reader.Snapshot, false).Current.Activity == SessionActivity.Title);
-            Assert.Equal("jakx", reader.Snapshot.Game);
+            await Until(() => reader.Snapshot.Lines.Any(l => l.Event == "level-load"));
+            Assert.Equal(new SessionStatus(live, Level: level), SessionState.Of(reader.Snapshot, false).Current);
+            Assert.Equal(name, reader.Snapshot.Game);
             Assert.False(reader.PipeRefused, string.Join("\n", logs.For(record.Game).Snapshot()));
             await Until(() => DateTime.UtcNow - record.StartedUtc > TimeSpan.FromSeconds(1.2));
 
@@ -59,20 +64,20 @@ public class SessionPlayTests
             await follow;
             Assert.True(reader.Snapshot.EndSeen);
             Assert.Equal(SessionActivity.Ended, SessionState.Of(reader.Snapshot, true).Current.Activity);
-            lock (output) Assert.Contains(output, line => line.Contains("jakx started"));
+            lock (output) Assert.Contains(output, line => line.Contains(name + " started"));
 
-            var entry = settings.For(GameId.ValrelioX);
+            var entry = settings.For(game);
             var length = PlayTime.SessionLength(record.StartedUtc, exitUtc, life, reader.Snapshot);
             Assert.True(PlayTime.Credit(entry, record.StartedUtc, length, reader.Snapshot));
             Assert.Equal(entry.PlayTimeSeconds, entry.LastSession!.Seconds);
-            Assert.Equal(SessionActivity.Title, entry.LastSession.LastStatus!.Activity);
+            Assert.Equal(live, entry.LastSession.LastStatus!.Activity);
 
             using var account = await SignedIn.StartAsync(_ => (200, SignedIn.Profile("Ana")));
             var outbox = new SessionOutbox(Path.Combine(temp.Path, "data"));
-            var uploader = new SessionUploader(outbox, account.Session, account.Api, logs, () => GameId.ValrelioX, "desk");
+            var uploader = new SessionUploader(outbox, account.Session, account.Api, logs, () => game, "desk");
             Assert.True(await uploader.QueueAsync(record.Game, record.StartedUtc, exitUtc, entry.LastSession.Seconds, reader.Snapshot.Sid));
             var queued = Assert.Single(outbox.Pending()).Session.Session;
-            Assert.Equal((reader.Snapshot.Sid, "jakx", entry.PlayTimeSeconds), (queued.Sid, queued.Game, queued.Seconds));
+            Assert.Equal((reader.Snapshot.Sid, name, entry.PlayTimeSeconds), (queued.Sid, queued.Game, queued.Seconds));
         }
         finally
         {
