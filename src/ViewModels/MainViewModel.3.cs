@@ -966,7 +966,8 @@ public partial class MainViewModel : ViewModelBase
         }
         catch (DownloadRunException ex)
         {
-            log.Append(ex.Message + ": " + ex.InnerException?.Message);
+            // The wording of a failure other than a 404 or a hash mismatch already ends with its cause.
+            log.Append(ex.InnerException is { } why && !ex.Message.EndsWith(why.Message) ? ex.Message + ": " + why.Message : ex.Message);
             _downloadErrorMessage = ex.Message;
             IsDownloading = false;
             _discord.SetBrowsing();
