@@ -105,11 +105,15 @@ public class GameService : IGameService
             StartedUtc: StartTimeUtc(process) ?? DateTime.UtcNow,
             ExePath: exe,
             JournalPath: journal.FilePath);
+        Process? replaced;
         lock (_trackLock)
         {
+            replaced = _handle;
             _tracked = record;
             _handle = process;
         }
+        // The handle of a launch this one replaces is released with its pipes.
+        replaced?.Dispose();
         // Saved after the fields are set, so a launcher that starts later can adopt this game from
         // disk.
         record.Save(AppDataDirectory);
@@ -318,11 +322,15 @@ public class GameService : IGameService
         // Once nothing runs the record is stale; drop it so the next start doesn't adopt it.
         if (!running)
         {
+            Process? ended;
             lock (_trackLock)
             {
+                ended = _handle;
                 _tracked = null;
                 _handle = null;
             }
+            // The exited game's handle and redirect pipes are released.
+            ended?.Dispose();
             RunningGameRecord.Delete(AppDataDirectory);
         }
         // Raised outside the lock, so a handler that starts or stops the watcher can't deadlock on

@@ -65,19 +65,26 @@ public sealed class LauncherLog : ObservableObject, ILauncherLog
     public void Append(string line) => Enqueue(line);
 
     /// Empties the log at once, rather than at the next delivery.
-    public void Clear() => OnUiThread(() =>
+    public void Clear()
     {
         lock (_gate)
         {
-            // Undelivered lines are empty too, not saved up for the next append.
+            // Undelivered lines are empty too, not saved up for the next append. Dropped on the
+            // caller's thread, so lines it logs right after the clear are not dropped with them.
             while (_pending.TryDequeue(out _)) { }
             _anySinceClear = false;
-            // Clear doesn't reset _flushScheduled; a delivery already queued still runs and finds
-            // nothing to add.
-            _lines.Clear();
         }
-        OnPropertyChanged(nameof(HasContent));
-    });
+        OnUiThread(() =>
+        {
+            lock (_gate)
+            {
+                // Clear doesn't reset _flushScheduled; a delivery already queued still runs after
+                // this and adds only the lines logged since the clear.
+                _lines.Clear();
+            }
+            OnPropertyChanged(nameof(HasContent));
+        });
+    }
 
     /// One delivery for a burst: a running game writes hundreds of lines a second.
     private void Enqueue(string line)

@@ -111,7 +111,10 @@ public sealed class GameDataService : IGameDataService
             // Folders gone since they were listed add nothing rather than throwing.
             if (!Directory.Exists(folder)) continue;
 
-            foreach (string file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories))
+            // EnumerationOptions skips a subfolder it cannot read or that went away mid-walk,
+            // where the SearchOption overload throws out of the loop; hidden files still count.
+            var walk = new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 };
+            foreach (string file in Directory.EnumerateFiles(folder, "*", walk))
             {
                 // One unreadable file is skipped so the total still comes back; the total may then
                 // be low.

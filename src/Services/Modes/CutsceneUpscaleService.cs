@@ -362,7 +362,9 @@ public sealed class CutsceneUpscaleService : ICutsceneUpscaleService
 
     private static void ResetDirectory(string directory)
     {
-        TryDelete(directory);
+        // A leftover that cannot be removed fails the clip: its frames would be counted and
+        // encoded into this one.
+        if (Directory.Exists(directory)) Directory.Delete(directory, recursive: true);
         Directory.CreateDirectory(directory);
     }
 

@@ -372,49 +372,56 @@ public sealed class TexturePackService : ITexturePackService
         var written = new List<string>();
         int conflicts = 0;
 
-        // Last wins, so a pack the player puts later in the list beats one above it.
-        foreach (var choice in settings.For(game).TexturePacks)
+        try
         {
-            if (!choice.Enabled) continue;
-
-            var source = Path.Combine(root, choice.Id, ReplacementsFolder);
-            if (!Directory.Exists(source)) continue;
-
-            foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+            // Last wins, so a pack the player puts later in the list beats one above it.
+            foreach (var choice in settings.For(game).TexturePacks)
             {
-                var relative = Path.GetRelativePath(source, file).Replace('\\', '/');
-                var destination = Path.Combine(target, relative);
-                Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+                if (!choice.Enabled) continue;
 
-                // A file already present must have come from an earlier pack in this same run,
-                // since the previous output was just removed; it is counted as a conflict, not
-                // recorded again.
-                if (File.Exists(destination)) conflicts++;
-                else written.Add(relative);
+                var source = Path.Combine(root, choice.Id, ReplacementsFolder);
+                if (!Directory.Exists(source)) continue;
 
-                // Overwriting is what lets a later pack in the list win over an earlier one.
-                File.Copy(file, destination, overwrite: true);
+                foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+                {
+                    var relative = Path.GetRelativePath(source, file).Replace('\\', '/');
+                    var destination = Path.Combine(target, relative);
+                    Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+
+                    // A file already present must have come from an earlier pack in this same run,
+                    // since the previous output was just removed; it is counted as a conflict, not
+                    // recorded again.
+                    if (File.Exists(destination)) conflicts++;
+                    else written.Add(relative);
+
+                    // Overwriting is what lets a later pack in the list win over an earlier one.
+                    File.Copy(file, destination, overwrite: true);
+                }
             }
         }
-
-        // No marker without something to mark.
-        if (written.Count == 0)
+        finally
         {
-            var marker = Path.Combine(target, MarkerFile);
-            if (File.Exists(marker)) File.Delete(marker);
+            // Written even when a copy fails partway, so the next run takes back what this one
+            // copied instead of counting it as foreign.
+            // No marker without something to mark.
+            if (written.Count == 0)
+            {
+                var marker = Path.Combine(target, MarkerFile);
+                if (File.Exists(marker)) File.Delete(marker);
 
-            // Only an empty folder is removed, and only at its top level; this never deletes
-            // anything it finds in it.
-            if (Directory.Exists(target) && !Directory.EnumerateFileSystemEntries(target).Any())
-                Directory.Delete(target);
-        }
-        else
-        {
-            // Paths are stored with forward slashes, relative to the folder, so the next run
-            // compares them the same way the foreign-file check does.
-            File.WriteAllText(
-                Path.Combine(target, MarkerFile),
-                JsonSerializer.Serialize(written));
+                // Only an empty folder is removed, and only at its top level; this never deletes
+                // anything it finds in it.
+                if (Directory.Exists(target) && !Directory.EnumerateFileSystemEntries(target).Any())
+                    Directory.Delete(target);
+            }
+            else
+            {
+                // Paths are stored with forward slashes, relative to the folder, so the next run
+                // compares them the same way the foreign-file check does.
+                File.WriteAllText(
+                    Path.Combine(target, MarkerFile),
+                    JsonSerializer.Serialize(written));
+            }
         }
 
         return new TexturePackComposition(target, written.Count, conflicts);

@@ -88,6 +88,23 @@ public sealed class TexturePackServiceTests : IDisposable
         Assert.False(Directory.Exists(composed.Directory));
     }
 
+    [Fact]
+    public void A_compose_that_fails_partway_takes_back_what_it_copied_next_time()
+    {
+        // The second pack needs a folder where the first put a file, so its copy fails.
+        _service.Install(Zip("a.zip", "texture_replacements/a.png=a|texture_replacements/hud=a file"), _settings, Game);
+        _service.Install(Zip("b.zip", "texture_replacements/hud/b.png=b"), _settings, Game);
+        var choices = _settings.For(Game).TexturePacks;
+        choices.AddRange([new TexturePackChoice("a", true), new TexturePackChoice("b", true)]);
+        Assert.Throws<IOException>(() => _service.Compose(_settings, Game));
+
+        choices[1].Enabled = false;
+        var composed = _service.Compose(_settings, Game);
+
+        Assert.Equal(2, composed.Files);
+        Assert.Equal("a file", File.ReadAllText(Path.Combine(composed.Directory, "hud")));
+    }
+
     [Theory]
     [InlineData(null, "Not a texture pack")]
     [InlineData("readme.txt=no replacements", "Not a texture pack")]
