@@ -331,8 +331,11 @@ public partial class App : Application
             // failed initialization still opens the main window.
             await vm.InitializeAsync(new Progress<StartupStep>(splash.Report));
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            // Logged and shown, so a window opened on a half-done start says why.
+            startLog.Append($"Start-up checks failed: {ex.Message}");
+            _serviceProvider.GetRequiredService<IToastService>().Error("Start-up checks failed", ErrorMessages.Friendly(ex));
         }
 
         // Hold the splash until its minimum time has elapsed from startup

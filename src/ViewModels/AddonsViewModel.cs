@@ -139,13 +139,21 @@ public partial class AddonsViewModel : ViewModelBase
 
         using var http = new HttpClient();
         using var response = await http.GetAsync(item.Entry.Url);
+        // An error answer's body is not a mod.
+        response.EnsureSuccessStatusCode();
         using (var fs = File.Create(tempZip))
         {
             await response.Content.CopyToAsync(fs);
         }
 
-        _mods.InstallMod(tempZip, installPath, item.Entry.Id, item.Entry.Version);
-        File.Delete(tempZip);
+        try
+        {
+            _mods.InstallMod(tempZip, installPath, item.Entry.Id, item.Entry.Version);
+        }
+        finally
+        {
+            File.Delete(tempZip);
+        }
         item.IsInstalled = true;
         item.InstalledVersion = item.Entry.Version;
         item.HasUpdate = false;

@@ -698,8 +698,8 @@ public partial class MainViewModel : ViewModelBase
     private async Task RefreshStatusAsync()
     {
         var manifestUrl = LauncherEndpoints.Manifest;
-        // No timeout token is passed here. A null manifest marks the launcher offline without a
-        // toast.
+        // No timeout token is passed here. A null manifest marks the launcher offline, with the
+        // toast on the change into offline, which the checks that follow no longer see.
         var online = await _api.GetManifestAsync(manifestUrl) is not null;
 
         if (online)
@@ -708,7 +708,7 @@ public partial class MainViewModel : ViewModelBase
         }
         else
         {
-            IsOffline = true;
+            SetOfflineStatus(showToast: true);
         }
 
         Sidebar.IsServerOnline = online;

@@ -379,8 +379,8 @@ public partial class SettingsViewModel : ViewModelBase
             var optionalGroups = _lastSaved.OptionalGroups.Count > 0
                 ? new HashSet<string>(_lastSaved.OptionalGroups) : null;
             // A full verify is always used here, whatever the Quick setting is, because repair
-            // must hash every file.
-            var toDownload = await _download.GetFilesToUpdateAsync(manifest, InstallPath, optionalGroups, null, true, VerifyMode.Full);
+            // must hash every file. The saved install is repaired, never an unsaved edit.
+            var toDownload = await _download.GetFilesToUpdateAsync(manifest, _lastSaved.InstallPath, optionalGroups, null, true, VerifyMode.Full);
 
             if (toDownload.Count == 0)
             {
@@ -392,7 +392,7 @@ public partial class SettingsViewModel : ViewModelBase
             // stops the loop, and the catch reports it; files already fixed stay.
             foreach (var f in toDownload)
             {
-                await _download.DownloadFileAsync(manifest.BaseUrl, f, InstallPath, null, 0L, BandwidthLimitMbps, true);
+                await _download.DownloadFileAsync(manifest.BaseUrl, f, _lastSaved.InstallPath, null, 0L, BandwidthLimitMbps, true);
             }
 
             _toast.Success("Repair complete", $"{toDownload.Count} files fixed");
@@ -419,11 +419,13 @@ public partial class SettingsViewModel : ViewModelBase
         if (_game.IsGameRunning())
         {
             _toast.Warning("The game is running", "Close the game before uninstalling");
+            ConfirmingUninstall = false;
             return;
         }
         if (_importRunner?.IsRunning == true)
         {
             _toast.Warning("An import is running", "Wait for it to finish before uninstalling the runtime");
+            ConfirmingUninstall = false;
             return;
         }
         // The saved install path is used, not the text box. An unsaved edit must never choose
@@ -558,7 +560,8 @@ public partial class SettingsViewModel : ViewModelBase
         string? refusal;
         // MoveRefusal can throw on a malformed path, so the message of that exception is shown
         // instead of a crash.
-        try { refusal = InstallPaths.MoveRefusal(InstallPath, newPath); }
+        // The saved install is the one moved; an unsaved edit in the text box is not.
+        try { refusal = InstallPaths.MoveRefusal(_lastSaved.InstallPath, newPath); }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         {
             _toast.Error("Can't use this location", $"Invalid path: {ex.Message}");
@@ -585,7 +588,7 @@ public partial class SettingsViewModel : ViewModelBase
             // The whole source tree is summed up front. For example, 40 GB of files against 35 GB
             // free refuses the move before anything is copied.
             var totalBytes = await Task.Run(() =>
-                new DirectoryInfo(InstallPath).EnumerateFiles("*", SearchOption.AllDirectories)
+                new DirectoryInfo(_lastSaved.InstallPath).EnumerateFiles("*", SearchOption.AllDirectories)
                     .Sum(f => f.Length));
             // GetPathRoot on a relative or unusual path can return empty. In that case no space
             // check is made.
@@ -613,8 +616,8 @@ public partial class SettingsViewModel : ViewModelBase
             return;
         }
 
-        // The source is captured once, because CommitMovedInstallPath changes InstallPath.
-        var sourcePath = InstallPath;
+        // The source is captured once, because CommitMovedInstallPath saves the new path.
+        var sourcePath = _lastSaved.InstallPath;
         var copiedFiles = new List<string>();
         // tracked per directory actually created: only these are candidates for rollback cleanup,
         // so a pre-existing tree in the chosen folder is never deleted by a failed move
