@@ -64,12 +64,11 @@ public static class AutoScroll
             // Hooks on Loaded because the ScrollViewer only exists once the template is applied.
             list.Loaded += OnLoaded;
             list.Unloaded += OnUnloaded;
-            ItemsSourceDescriptor.AddValueChanged(list, OnItemsSourceChanged);
             // When the property is set on a list that is already loaded, Loaded will not fire
             // again.
             if (list.IsLoaded)
             {
-                Hook(list);
+                OnLoaded(list, new RoutedEventArgs());
             }
         }
         else
@@ -96,6 +95,10 @@ public static class AutoScroll
     {
         if (sender is ItemsControl list)
         {
+            // The descriptor holds the list strongly, so it is joined only while the list is
+            // loaded; removing first keeps a repeated Loaded from joining it twice.
+            ItemsSourceDescriptor.RemoveValueChanged(list, OnItemsSourceChanged);
+            ItemsSourceDescriptor.AddValueChanged(list, OnItemsSourceChanged);
             Hook(list);
         }
     }
@@ -104,6 +107,7 @@ public static class AutoScroll
     {
         if (sender is ItemsControl list)
         {
+            ItemsSourceDescriptor.RemoveValueChanged(list, OnItemsSourceChanged);
             Unhook(list);
         }
     }

@@ -122,7 +122,8 @@ public static class CrashReporter
         _ = Directory.CreateDirectory(directory);
         string path = Path.Combine(
             directory,
-            $"crash-{DateTime.UtcNow:yyyyMMdd-HHmmss}.log");
+            // The milliseconds and the thread keep two crashes of one second in two files.
+            $"crash-{DateTime.UtcNow:yyyyMMdd-HHmmss-fff}-{Environment.CurrentManagedThreadId}.log");
         File.WriteAllText(path, FormatReport(ex, context));
         return path;
     }

@@ -27,9 +27,9 @@ public static class ErrorMessages
             return "Access denied. Contact server admin.";
         if (raw.Contains("500") || raw.Contains("Internal Server"))
             return "Server error. Try again later.";
-        // Both a timeout message and a cancelled-task message map to timeout advice; a deliberate
+        // Both a timeout message and a cancelled task map to timeout advice; a deliberate
         // cancellation reads the same.
-        if (raw.Contains("timed out") || raw.Contains("TaskCanceled"))
+        if (raw.Contains("timed out") || ex is TaskCanceledException)
             return "Connection timed out. Check your internet.";
         // Anything unrecognised passes through unchanged.
         return raw;

@@ -26,7 +26,8 @@ public static class SmoothScrollBehavior
             new PropertyMetadata(false, OnIsEnabledChanged));
 
     /// <summary>
-    /// Holds one pending target per viewer, and an entry is removed only once its viewer arrives.
+    /// Holds one pending target per viewer, and an entry is removed once its viewer arrives or
+    /// leaves the tree.
     /// Access comes from the UI thread's wheel and render events.
     /// </summary>
     private static readonly Dictionary<ScrollViewer, double> Targets = new();
@@ -67,13 +68,16 @@ public static class SmoothScrollBehavior
     private static void OnRendering(object? sender, EventArgs e)
     {
         var done = new List<ScrollViewer>();
-        foreach (var (sv, target) in Targets)
+        foreach (var (sv, pending) in Targets)
         {
+            // Clamped again each frame, since content that shrank since the wheel leaves the
+            // pending target out of reach.
+            var target = Math.Min(pending, sv.ScrollableHeight);
             var current = sv.VerticalOffset;
             var diff = target - current;
             // Within half a pixel the viewer snaps to the target, which ends that viewer's
-            // animation.
-            if (Math.Abs(diff) < 0.5)
+            // animation; a viewer that left the tree ends it too.
+            if (Math.Abs(diff) < 0.5 || !sv.IsLoaded)
             {
                 sv.ScrollToVerticalOffset(target);
                 done.Add(sv);

@@ -74,8 +74,9 @@ namespace BrabeVio.Views
                 vm.PropertyChanged += OnViewModelPropertyChanged;
                 vm.PropertyChanging += OnViewModelPropertyChanging;
                 // Reconcile visibility state from the model directly, every time
-                // the context changes.
+                // the context changes, releasing a slide still running for the old one.
                 _secondaryShown = vm.SecondaryVisible;
+                ResetSecondaryAnimation();
                 SecondaryButton.Visibility = vm.SecondaryVisible
                     ? Visibility.Visible : Visibility.Collapsed;
             }
@@ -451,8 +452,9 @@ namespace BrabeVio.Views
 
         private void BarBorder_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            // Keep the fill proportional to the new width while downloading.
-            if (DataContext is BottomBarViewModel vm && vm.IsInDownloadMode)
+            // Keep the fill proportional to the new width while downloading; a height-only change
+            // leaves the running glide alone.
+            if (e.WidthChanged && DataContext is BottomBarViewModel vm && vm.IsInDownloadMode)
             {
                 // A resize replaces any running glide with a direct width. Otherwise the held
                 // animation value would outrank the new local width.

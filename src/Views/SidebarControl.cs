@@ -23,8 +23,9 @@ public partial class SidebarControl : UserControl
     {
         InitializeComponent();
         Loaded += OnLoaded;
-        // Button offsets change with size, so the cached map is rebuilt on every resize.
-        SizeChanged += (_, _) => RebuildPositionMap();
+        // Button offsets change with size, so the cached map is rebuilt on every resize and the
+        // indicator put back on the selected page.
+        SizeChanged += (_, _) => SnapIndicatorToCurrentTarget();
         DataContextChanged += OnDataContextChanged;
     }
 
@@ -209,11 +210,13 @@ public partial class SidebarControl : UserControl
     {
         UserPanelContent.Opacity = 0;
 
-        // Measured at natural height once, then set back to 0 so the animation starts from closed.
+        // Measured at natural height once, then set back to 0 and laid out again so the animation
+        // starts from closed and the indicator's start is measured from the closed panel.
         UserPanelExpanded.Height = double.NaN;
         UserPanelExpanded.UpdateLayout();
         double targetHeight = UserPanelExpanded.ActualHeight;
         UserPanelExpanded.Height = 0;
+        UserPanelExpanded.UpdateLayout();
 
         if (IsTrackingAccount)
             AnimateIndicatorParallel(targetHeight, PanelDuration, EaseOut);

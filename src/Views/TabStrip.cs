@@ -191,7 +191,8 @@ public sealed class TabStrip : ItemsControl
             new DoubleAnimation(width, TimeSpan.FromMilliseconds(200)) { EasingFunction = ease });
     }
 
-    /// <summary>Shows or hides a tab. Hiding a selected tab selects the preceding one.
+    /// <summary>Shows or hides a tab. Hiding a selected tab selects the nearest shown one before
+    /// it, or after it when none before is shown.
     /// The container's margin animates with the width, so the gap opens and closes with it
     /// instead of snapping.</summary>
     public void SetTabVisible(int index, bool visible, bool animate)
@@ -266,9 +267,16 @@ public sealed class TabStrip : ItemsControl
 
         if (tab.IsChecked == true)
         {
-            // Hiding the first tab while selected keeps index 0, so selection stays on the tab
-            // being hidden.
-            SelectedIndex = Math.Max(0, index - 1);
+            // The nearest visible tab before it takes the selection, or the nearest after it when
+            // none before is shown.
+            var next = index - 1;
+            while (next >= 0 && !IsTabVisible(next)) next--;
+            if (next < 0)
+            {
+                next = index + 1;
+                while (next < Items.Count && !IsTabVisible(next)) next++;
+            }
+            if (next < Items.Count) SelectedIndex = next;
         }
 
         // The selection change above runs even for an already-hidden tab; only the collapse is
@@ -284,9 +292,9 @@ public sealed class TabStrip : ItemsControl
             return;
         }
 
-        // An explicit width here means an earlier grow was interrupted, so the shrink starts from
-        // that value instead of jumping.
-        var startWidth = double.IsNaN(tab.Width) ? tab.ActualWidth : tab.Width;
+        // The width last laid out is what is on screen, also mid-grow, whose animated value was
+        // released above; the shrink starts from it instead of jumping.
+        var startWidth = tab.ActualWidth;
         var shrink = new DoubleAnimation(startWidth, 0, TimeSpan.FromMilliseconds(180))
         {
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn },
