@@ -18,9 +18,9 @@ public static class BuildVersion
         {
             return null;
         }
-        int fingerprint = informational.IndexOf('+');
+        int metadataStart = informational.IndexOf('+');
         // Example: "1.4.2+abc123" gives "1.4.2"; a version without '+' is only trimmed.
-        return (fingerprint < 0 ? informational : informational[..fingerprint]).Trim();
+        return (metadataStart < 0 ? informational : informational[..metadataStart]).Trim();
     }
 
     /// <summary>
