@@ -130,7 +130,7 @@ public static class InstallPathValidator
     /// <summary>
     /// The list holds enum names as strings, and each is parsed back before use.
     /// </summary>
-    private static readonly string[] SystemFolderEnvs =
+    private static readonly string[] SystemFolderNames =
     {
         Environment.SpecialFolder.ProgramFiles.ToString(),
         Environment.SpecialFolder.ProgramFilesX86.ToString(),
@@ -141,7 +141,7 @@ public static class InstallPathValidator
 
     private static string? CheckSystemFolder(string path)
     {
-        foreach (var name in SystemFolderEnvs)
+        foreach (var name in SystemFolderNames)
         {
             // Names that fail to parse are skipped.
             if (!Enum.TryParse<Environment.SpecialFolder>(name, out var folder)) continue;
