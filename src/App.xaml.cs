@@ -275,15 +275,15 @@ public partial class App : Application
         try
         {
             // The cleanup is best effort, and a failure here must not stop startup.
-            var api = _serviceProvider.GetRequiredService<IDownloadService>();
-            var ds = settingsService.LoadDownloadState();
+            var downloads = _serviceProvider.GetRequiredService<IDownloadService>();
+            var downloadState = settingsService.LoadDownloadState();
             // The file the saved download state marks as in progress is protected, so its .part
             // data survives for resuming. Matching is case-sensitive.
             var protect = new HashSet<string>(StringComparer.Ordinal);
-            if (ds.InProgressFile is not null)
-                protect.Add(ds.InProgressFile);
-            api.CleanupOrphanPartials(startupSettings.InstallPath, protect);
-            api.CleanupOldBackups(startupSettings.InstallPath);
+            if (downloadState.InProgressFile is not null)
+                protect.Add(downloadState.InProgressFile);
+            downloads.CleanupOrphanPartials(startupSettings.InstallPath, protect);
+            downloads.CleanupOldBackups(startupSettings.InstallPath);
         }
         catch (Exception)
         {
