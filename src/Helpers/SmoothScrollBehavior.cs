@@ -50,13 +50,13 @@ public static class SmoothScrollBehavior
         e.Handled = true;
         // A new wheel notch adds to the pending target, so fast spins accumulate instead of
         // restarting from the current offset.
-        if (!Targets.TryGetValue(sv, out var t))
-            t = sv.VerticalOffset;
+        if (!Targets.TryGetValue(sv, out var target))
+            target = sv.VerticalOffset;
         // One notch of Delta 120 moves the target 96 pixels, upward for positive delta.
-        t -= e.Delta * 0.8;
+        target -= e.Delta * 0.8;
         // The target is clamped to 0..ScrollableHeight so the animation can always reach it.
-        t = Math.Max(0, Math.Min(t, sv.ScrollableHeight));
-        Targets[sv] = t;
+        target = Math.Max(0, Math.Min(target, sv.ScrollableHeight));
+        Targets[sv] = target;
         // Hook rendering once; OnRendering unhooks itself when no targets remain.
         if (!_renderingHooked)
         {

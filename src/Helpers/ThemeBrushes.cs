@@ -13,7 +13,7 @@ public static class ThemeBrushes
     {
         // With no Application the lookup is skipped; a non-brush resource under the key also falls
         // back.
-        if (Application.Current?.TryFindResource(key) is Brush b) return b;
+        if (Application.Current?.TryFindResource(key) is Brush brush) return brush;
         return Fallback;
     }
 
@@ -22,11 +22,11 @@ public static class ThemeBrushes
     /// </summary>
     private static Brush MakeFrozen(Color color)
     {
-        var b = new SolidColorBrush(color);
+        var brush = new SolidColorBrush(color);
         // Freezing makes the shared fallback immutable, so one instance can serve every caller
         // across threads.
-        b.Freeze();
-        return b;
+        brush.Freeze();
+        return brush;
     }
 
     /// <summary>
