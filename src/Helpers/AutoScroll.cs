@@ -134,9 +134,9 @@ public static class AutoScroll
         list.SetValue(HandlerProperty, handler);
         list.SetValue(HookedSourceProperty, observable);
 
-        /// A user scrolling up releases the pin; scrolling back to the end re-engages it, so the list resumes following
-        /// rather than staying released. Extent growing alongside the viewport is content being appended, not the user,
-        /// so it never releases the pin - only an actual change of offset does.
+        // A user scrolling up releases the pin; scrolling back to the end re-engages it, so the list resumes following
+        // rather than staying released. Extent growing alongside the viewport is content being appended, not the user,
+        // so it never releases the pin - only an actual change of offset does.
         ScrollViewer? viewer = FindScrollViewer(list);
         if (viewer is not null)
         {

@@ -27,8 +27,8 @@ public static class CrashReporter
             return;
         }
 
-        /// The log is written before anything else that can throw, so the record of what crashed is kept even when
-        /// the dialog fails.
+        // The log is written before anything else that can throw, so the record of what crashed is kept even when
+        // the dialog fails.
         string? logPath = null;
         try
         {
@@ -36,7 +36,7 @@ public static class CrashReporter
         }
         catch
         {
-            /// The dialog still opens without a log file.
+            // The dialog still opens without a log file.
         }
 
         try
@@ -69,7 +69,7 @@ public static class CrashReporter
             }
             catch
             {
-                /// Nothing left to fall back on.
+                // Nothing left to fall back on.
             }
         }
     }
