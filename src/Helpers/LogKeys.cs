@@ -7,7 +7,7 @@ namespace BrabeVio.Helpers;
 
 /// <summary>
 /// Makes the log's scroll viewer drivable from the keyboard, so screen-reader users
-/// can read back what a window produced (#155). The keys are caught on the way
+/// can read back what a window produced. The keys are caught on the way
 /// down, at the viewer.
 /// </summary>
 public static class LogKeys
