@@ -26,15 +26,15 @@ public static class RebuildDecision
             return RebuildScope.Full;
         }
 
-        var source_ = stamp.Keys;
-        if (installed is { IsComplete: true } && source_.IsComplete)
+        var stamped = stamp.Keys;
+        if (installed is { IsComplete: true } && stamped.IsComplete)
         {
-            if (!string.Equals(installed.Decompile, source_.Decompile, System.StringComparison.Ordinal))
+            if (!string.Equals(installed.Decompile, stamped.Decompile, System.StringComparison.Ordinal))
             {
                 return RebuildScope.Full;
             }
 
-            return string.Equals(installed.Compile, source_.Compile, System.StringComparison.Ordinal)
+            return string.Equals(installed.Compile, stamped.Compile, System.StringComparison.Ordinal)
                 ? RebuildScope.None
                 : RebuildScope.Compile;
         }
