@@ -32,15 +32,15 @@ public sealed record GameLaunchRequest(
         var gameSettings = settings.For(game);
         // The global debug switch gates both debug flags below: a per-game debug choice or console
         // toggle has no effect while it is off.
-        var debugBuild = settings.Debug.Enabled;
+        var debugEnabled = settings.Debug.Enabled;
 
         return new GameLaunchRequest(
             RuntimeDirectory: settings.RuntimeDirectory,
             Game: game,
             ProjectPath: settings.ProjectDirectory,
-            Debug: debugBuild && gameSettings.DebugMode,
+            Debug: debugEnabled && gameSettings.DebugMode,
             ExtraArgs: gameSettings.ExtraLaunchArgs,
-            ShowConsole: debugBuild && settings.Debug.ShowGameConsole,
+            ShowConsole: debugEnabled && settings.Debug.ShowGameConsole,
             CutsceneDirectory: CutscenesFor(settings, game),
             Preset: gameSettings.Preset);
     }

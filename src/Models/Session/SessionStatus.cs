@@ -65,7 +65,7 @@ public sealed record SessionState(SessionStatus Current, SessionStatus BeforeEnd
         // Until the log shows a title, menu or race, the game counts as starting.
         var current = new SessionStatus(SessionActivity.Starting);
         SessionStatus? cutscene = null;
-        SessionStatus? raceResult = null;
+        SessionStatus? raceStart = null;
         SessionStatus? lastRace = null;
         var ended = false;
         foreach (var line in session.Lines)
@@ -104,15 +104,15 @@ public sealed record SessionState(SessionStatus Current, SessionStatus BeforeEnd
                 case "race-start":
                     // Kept apart from current so a finish can reuse the start's track, mode and
                     // players after a menu or title has intervened.
-                    raceResult = new SessionStatus(SessionActivity.Racing,
+                    raceStart = new SessionStatus(SessionActivity.Racing,
                         Track: line.Field("track"), Mode: line.Field("mode"), Players: SessionStatus.ParsePlayers(line.Field("players")));
-                    current = raceResult;
+                    current = raceStart;
                     break;
 
                 case "race-finish":
                     // A finish with no start seen still reports a race, just without track, mode
                     // or players.
-                    current = (raceResult ?? new SessionStatus(SessionActivity.Racing)) with
+                    current = (raceStart ?? new SessionStatus(SessionActivity.Racing)) with
                     {
                         Activity = SessionActivity.Finished,
                         Result = line.Field("result"),
