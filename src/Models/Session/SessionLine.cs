@@ -52,8 +52,7 @@ public sealed record SessionLine
 
         // A raw line may carry the remains of an earlier, cut-off line in front of a
         // complete one. Retry from the last place a line opens.
-        const string Opening = LineOpening;
-        var cut = raw.LastIndexOf(Opening, StringComparison.Ordinal);
+        var cut = raw.LastIndexOf(LineOpening, StringComparison.Ordinal);
         // A cut at index zero means the whole line already starts with an opening and already
         // failed, so retrying would parse the same text again.
         if (cut <= 0)
