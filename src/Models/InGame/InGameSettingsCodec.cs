@@ -336,7 +336,7 @@ public static class InGameSettingsCodec
     /// <summary>
     /// Only a JSON true/false counts; a 0/1 or a string returns the fallback.
     /// </summary>
-    private static bool Bool(JsonObject json, string key, bool fallback) => json[key] is JsonValue v && v.TryGetValue<bool>(out var b) ? b : fallback;
+    private static bool Bool(JsonObject json, string key, bool fallback) => json[key] is JsonValue value && value.TryGetValue<bool>(out var stored) ? stored : fallback;
 
     // --- Goal-file helpers --------------------------------------------------
 
