@@ -78,7 +78,7 @@ public static class InGameSettingsCodec
 
         // Only 0 counts as windowed; any other stored value, and a missing key (default 2), reads
         // as fullscreen.
-        settings.DisplayMode = Int(display, "display_mode", 2) == 0 ? InGameDisplayMode.Windowed : InGameDisplayMode.Borderless;
+        settings.DisplayMode = Int(display, "display_mode", (int)InGameDisplayMode.Borderless) == (int)InGameDisplayMode.Windowed ? InGameDisplayMode.Windowed : InGameDisplayMode.Borderless;
         settings.DisplayId = Int(display, "display_id", 0);
 
         settings.TargetFps = (int)Int(goal, "fps", 60L);
@@ -160,7 +160,7 @@ public static class InGameSettingsCodec
         settings.HideDebugBarKey = Long(debug, "hide_imgui_key", DefaultHideKey);
 
         // Only 1 means WebP; any other value falls back to PNG.
-        settings.ScreenshotFormat = Int(debug, "screenshot_format", 0) == 1 ? ScreenshotFormat.WebP : ScreenshotFormat.Png;
+        settings.ScreenshotFormat = Int(debug, "screenshot_format", (int)ScreenshotFormat.Png) == (int)ScreenshotFormat.WebP ? ScreenshotFormat.WebP : ScreenshotFormat.Png;
         settings.ScreenshotLossless = Bool(debug, "screenshot_webp_lossless", true);
         settings.ScreenshotQuality = Int(debug, "screenshot_webp_quality", 90);
         settings.ScreenshotToClipboard = Bool(debug, "screenshot_copy_to_clipboard", true);
