@@ -240,9 +240,9 @@ public class DownloadService : IDownloadService
                 // Size matches but the cheap signal couldn't confirm it: hash to be authoritative.
                 // Only these files report progress.
                 progress?.Report((i, relevant.Count, file.Path));
-                var local_sha = await HashService.ComputeSha256Async(local, ct);
-                nextCache[file.Path] = new VerifyCacheEntry(localSize, local_sha, localTicks);
-                if (local_sha != file.Sha256)
+                var localSha = await HashService.ComputeSha256Async(local, ct);
+                nextCache[file.Path] = new VerifyCacheEntry(localSize, localSha, localTicks);
+                if (localSha != file.Sha256)
                     filesToUpdate.Add(file);
             }
         }

@@ -256,7 +256,7 @@ public class GameService : IGameService
             // adopted state.
             _lastGameRunning = IsGameRunning();
             _gameWatchTimer = new Timer(
-                static _ => ((GameService)_).Poll(),
+                static state => ((GameService)state).Poll(),
                 this,
                 GameWatchInterval,
                 GameWatchInterval);

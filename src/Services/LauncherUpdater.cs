@@ -75,7 +75,7 @@ public sealed class LauncherUpdater : ILauncherUpdater
     /// </summary>
     internal static void CheckFeed(VelopackAssetFeed feed, Uri feedFile)
     {
-        var names = $"The launcher feed at {feedFile}";
+        var theFeed = $"The launcher feed at {feedFile}";
         // A feed without an asset list is treated as empty, so it fails below for listing no full
         // release rather than with a null reference.
         var assets = feed.Assets ?? Array.Empty<VelopackAsset>();
@@ -84,7 +84,7 @@ public sealed class LauncherUpdater : ILauncherUpdater
         {
             if (!string.Equals(asset.PackageId, PackId, StringComparison.Ordinal))
                 throw new LauncherFeedException(
-                    $"{names} names the package {asset.PackageId}, not {PackId}.");
+                    $"{theFeed} names the package {asset.PackageId}, not {PackId}.");
 
             // Other asset types are not downloaded as packages, so their names and digests are not
             // checked.
@@ -92,17 +92,17 @@ public sealed class LauncherUpdater : ILauncherUpdater
 
             if (asset.FileName is null || !PlainFileName.IsMatch(asset.FileName))
                 throw new LauncherFeedException(
-                    $"{names} names {asset.FileName}, which is not a file beside the feed.");
+                    $"{theFeed} names {asset.FileName}, which is not a file beside the feed.");
 
             if (asset.SHA256 is null || !Sha256Hex.IsMatch(asset.SHA256))
-                throw new LauncherFeedException($"{names} declares no SHA-256 for " +
+                throw new LauncherFeedException($"{theFeed} declares no SHA-256 for " +
                                                 $"{asset.FileName}, so the download could not be checked against it.");
         }
 
         // A feed of deltas alone cannot install from scratch, so at least one full release must be
         // listed.
         if (!assets.Any(a => a.Type == VelopackAssetType.Full))
-            throw new LauncherFeedException($"{names} lists no full release of {PackId}.");
+            throw new LauncherFeedException($"{theFeed} lists no full release of {PackId}.");
     }
 
     // A file the release names must be a plain name. A path separator or a drive would

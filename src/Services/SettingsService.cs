@@ -58,9 +58,9 @@ public class SettingsService : ISettingsService
 
     public AppSettings Load()
     {
-        var s = ReadSettingsFile();
-        s.Normalize();
-        return s;
+        var settings = ReadSettingsFile();
+        settings.Normalize();
+        return settings;
     }
 
     /// <summary>
