@@ -51,7 +51,7 @@ public class SettingsService : ISettingsService
 
     public SettingsService(string appDataDir)
     {
-        _settingsPath = Path.Combine(appDataDir, "settings.json");
+        _settingsPath = Path.Combine(appDataDir, FileName);
         _downloadStatePath = Path.Combine(appDataDir, "download-state.json");
         _recoveryLogPath = Path.Combine(appDataDir, "settings-recovery.log");
     }

@@ -18,7 +18,7 @@ public static class ExtractorExitCodes
         GameInfo game,
         IReadOnlyList<string> tail) =>
         // An extractor built without this game rejects its name; say so rather than give the code.
-        exitCode == 3990 && tail.Any(line =>
+        exitCode == (int)ExtractorExitCode.InvalidCliInput && tail.Any(line =>
             line.Contains("input game name", StringComparison.OrdinalIgnoreCase))
             ? $"This runtime's extractor does not know {game.ShortTitle}: it was built without '{game.RuntimeName}'. "
               + $"It needs a runtime built from the fork with that game in it."

@@ -124,7 +124,7 @@ public sealed class CutsceneUpscaleRunner : ObservableObject, ICutsceneUpscaleRu
         }
 
         // A game offers at most one mode with this id; any others are ignored here.
-        var mode = ModeCatalog.For(game).FirstOrDefault(m => m.Id == "upscaled-cutscenes");
+        var mode = ModeCatalog.For(game).FirstOrDefault(m => m.Id == ModeCatalog.UpscaledCutscenes);
         if (mode == null)
         {
             _toast.Info("No cutscene mode", $"{info.ShortTitle} has no pre-rendered cutscenes to upscale.");
