@@ -71,7 +71,7 @@ internal static class Iso9660
 
         for (long s = 0; s < sectors; s++)
         {
-            if (!ReadSector(image, (long)rootExtent + s, sector))
+            if (!ReadSector(image, rootExtent + s, sector))
                 return (ReadOutcome.Truncated, null);
 
             int offset = 0;
