@@ -160,7 +160,7 @@ public sealed partial class SessionMonitor : ObservableObject, ISessionMonitor {
 		// final read.
 		_endedAt = follow.Age();
 		// With _current cleared, queued Changed callbacks from this follow no longer update
-		// Session; line 471 takes the reader's own final snapshot instead.
+		// Session; the reader's own final snapshot is taken below instead.
 		_current = null;
 		_exited = true;
 
