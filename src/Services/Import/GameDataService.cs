@@ -66,7 +66,7 @@ public sealed class GameDataService : IGameDataService
         void Collect(string directory)
         {
             // True only when the directory being walked is the project folder itself.
-            bool atInstallRoot = Normalize(directory) == project;
+            bool atProjectFolder = Normalize(directory) == project;
 
             foreach (string entry in Directory.EnumerateFileSystemEntries(directory))
             {
@@ -75,11 +75,11 @@ public sealed class GameDataService : IGameDataService
 
                 // Inside the project folder the game-data folders are left out; they are listed
                 // and removed per game through FoldersFor.
-                if (atInstallRoot && isGameDataFolder) continue; // FoldersFor reports and removes these
+                if (atProjectFolder && isGameDataFolder) continue; // FoldersFor reports and removes these
 
                 // The project folder, where it sits inside the install, is walked into instead of
                 // listed as one entry, so its game data is not swept in with it.
-                if (!atInstallRoot && Normalize(entry) == project && Directory.Exists(entry))
+                if (!atProjectFolder && Normalize(entry) == project && Directory.Exists(entry))
                 {
                     Collect(entry);
                     continue;
