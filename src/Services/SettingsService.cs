@@ -51,16 +51,16 @@ public class SettingsService : ISettingsService
 
     public SettingsService(string appDataDir)
     {
-        _settingsPath = Path.Combine(appDataDir, "settings.json");
+        _settingsPath = Path.Combine(appDataDir, FileName);
         _downloadStatePath = Path.Combine(appDataDir, "download-state.json");
         _recoveryLogPath = Path.Combine(appDataDir, "settings-recovery.log");
     }
 
     public AppSettings Load()
     {
-        var s = ReadSettingsFile();
-        s.Normalize();
-        return s;
+        var settings = ReadSettingsFile();
+        settings.Normalize();
+        return settings;
     }
 
     /// <summary>
