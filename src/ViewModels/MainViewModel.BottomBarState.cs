@@ -375,40 +375,40 @@ public partial class MainViewModel : ViewModelBase
     /// checks is the priority order of the messages. For example, an active download hides any
     /// error, and a download error hides verify progress.
     /// </summary>
-    internal static ClientStatusResult ComputeClientStatus(ClientStatusInputs i)
+    internal static ClientStatusResult ComputeClientStatus(ClientStatusInputs inputs)
     {
-        if (i.IsDownloading)
+        if (inputs.IsDownloading)
         {
             // While downloading the text is empty, presumably because progress is shown elsewhere.
             return new ClientStatusResult("", false, null);
         }
 
-        var downloadError = i.DownloadErrorMessage;
+        var downloadError = inputs.DownloadErrorMessage;
 
         if (downloadError != null)
         {
             return new ClientStatusResult(downloadError, true, null);
         }
 
-        if (i.VerifyProgress is (var verified, var total))
+        if (inputs.VerifyProgress is (var verified, var total))
         {
             return new ClientStatusResult($"Verifying files ({verified} / {total})", false, null);
         }
 
-        if (i.IsChecking)
+        if (inputs.IsChecking)
         {
             return new ClientStatusResult("Checking for updates...", false, null);
         }
 
-        var runningGame = i.RunningGame;
+        var runningGame = inputs.RunningGame;
 
         if (runningGame != null)
         {
-            var statusText = i.RunningFor is { } runningFor
+            var statusText = inputs.RunningFor is { } runningFor
                 ? $"{runningGame} running, {SessionText.Duration(runningFor)}"
                 : $"{runningGame} is running";
 
-            var runningActivity = i.RunningActivity;
+            var runningActivity = inputs.RunningActivity;
 
             var running = runningActivity is { Length: > 0 }
                 ? statusText + " · " + runningActivity
@@ -417,51 +417,51 @@ public partial class MainViewModel : ViewModelBase
             return new ClientStatusResult(running, false, null);
         }
 
-        var missingData = i.DataMissingFor;
+        var missingData = inputs.DataMissingFor;
 
         // Missing data and a needed rebuild are only reported when no updates are pending, because
         // the update comes first.
-        if (missingData != null && i.PendingUpdateCount == 0)
+        if (missingData != null && inputs.PendingUpdateCount == 0)
         {
             return new ClientStatusResult(missingData + ": disc not imported", false, null);
         }
 
-        var rebuildTitle = i.RebuildNeededFor;
+        var rebuildTitle = inputs.RebuildNeededFor;
 
-        if (rebuildTitle != null && i.PendingUpdateCount == 0)
+        if (rebuildTitle != null && inputs.PendingUpdateCount == 0)
         {
             return new ClientStatusResult(rebuildTitle, false, null);
         }
 
-        if (i.IsOffline)
+        if (inputs.IsOffline)
         {
             // When offline, an installed client is still playable and gets only a side warning. A
             // missing client is reported as an error.
-            return i.IsInstalled
+            return inputs.IsInstalled
                 ? new ClientStatusResult("Ready to play", false, "Update server unreachable")
                 : new ClientStatusResult("Not installed. Update server unavailable.", true, null);
         }
 
-        if (!i.IsInstalled)
+        if (!inputs.IsInstalled)
         {
-            return i.IsLoggedIn
+            return inputs.IsLoggedIn
                 ? new ClientStatusResult("Ready to install", false, null)
                 : new ClientStatusResult("Sign in to download the client", false, null);
         }
 
-        if (i.PendingUpdateCount > 0)
+        if (inputs.PendingUpdateCount > 0)
         {
-            return new ClientStatusResult($"Update available ({i.PendingUpdateCount} files)", false, null);
+            return new ClientStatusResult($"Update available ({inputs.PendingUpdateCount} files)", false, null);
         }
 
-        var lastChecked = i.LastCheckedVersion;
+        var lastChecked = inputs.LastCheckedVersion;
 
         if (lastChecked != null)
         {
             return new ClientStatusResult("Up to date (v" + lastChecked + ")", false, null);
         }
 
-        var autoUpdateSuffix = i.AutoUpdateEnabled ? "" : " (auto-update off)";
+        var autoUpdateSuffix = inputs.AutoUpdateEnabled ? "" : " (auto-update off)";
 
         return new ClientStatusResult("Ready to play" + autoUpdateSuffix, false, null);
     }
@@ -702,14 +702,14 @@ public partial class MainViewModel : ViewModelBase
                     freshInstallUpdates = _currentManifest.Files
                         .Where(f =>
                         {
-                            var lock_ = DownloadService.IsLocked(f, _appSettings.InstallPath);
+                            var locked = DownloadService.IsLocked(f, _appSettings.InstallPath);
 
-                            if (lock_)
+                            if (locked)
                             {
                                 lockedCount++;
                             }
 
-                            return !lock_;
+                            return !locked;
                         })
                         .Where(f => !f.Optional || (f.Group != null && (enabledGroups?.Contains(f.Group) ?? false)))
                         .ToList();

@@ -198,9 +198,9 @@ public partial class MainViewModel : ViewModelBase
 			_upscaler.PropertyChanged += OnUpscalerChanged;
 
 		_logs = logs ?? new LauncherLogs();
-		_logs.ContentChanged += h => {
+		_logs.ContentChanged += changedGame => {
 			// Only the active game's log affects the bar's log button.
-			if (h == _appSettings.ActiveGame) BottomBar.HasLog = Log.HasContent;
+			if (changedGame == _appSettings.ActiveGame) BottomBar.HasLog = Log.HasContent;
 		};
 
 		// The running game's own output goes to its log.

@@ -15,20 +15,20 @@ public partial class MainViewModel : ViewModelBase
 
     // One line for what a manifest file did not survive. A hash that did not match
     // and an answer that is not there are different sentences.
-    internal static string DescribeManifestFileFailure(ManifestFile file, Exception why, string manifest)
+    internal static string DescribeManifestFileFailure(ManifestFile file, Exception why, string manifestVersion)
     {
         // A type test, so subclasses of the mismatch exception take the hash wording too.
         if (why is DownloadHashMismatchException)
         {
             // The caller passes the bare version, since "v" is prefixed here. "1.4" reads "v1.4",
             // while "v1.4" would read "vv1.4".
-            return $"{file.Path} did not match the v{manifest} manifest";
+            return $"{file.Path} did not match the v{manifestVersion} manifest";
         }
 
         // Only an answer of 404 reads as one; any other failure gives its own message.
         if (why is HttpRequestException { StatusCode: System.Net.HttpStatusCode.NotFound })
-            return $"{file.Path} answered 404 under the v{manifest} manifest";
-        return $"{file.Path} could not be downloaded under the v{manifest} manifest: {why.Message}";
+            return $"{file.Path} answered 404 under the v{manifestVersion} manifest";
+        return $"{file.Path} could not be downloaded under the v{manifestVersion} manifest: {why.Message}";
     }
 
     /// <summary>

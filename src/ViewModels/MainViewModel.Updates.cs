@@ -279,10 +279,10 @@ public partial class MainViewModel : ViewModelBase
     {
         // Reloaded rather than reusing _appSettings, so fields saved elsewhere in the meantime are
         // kept. The in-memory copy is then replaced to match disk.
-        var s = _settings.Load();
-        s.LastUpdateCheckUtc = DateTime.UtcNow;
-        _settings.Save(s);
-        _appSettings = s;
+        var settings = _settings.Load();
+        settings.LastUpdateCheckUtc = DateTime.UtcNow;
+        _settings.Save(settings);
+        _appSettings = settings;
     }
 
     /// <summary>
@@ -293,11 +293,11 @@ public partial class MainViewModel : ViewModelBase
     private async Task RetryConnection()
     {
         if (IsChecking) return;
-        var s = _settings.Load();
+        var settings = _settings.Load();
         // Clearing the stamp makes the cooldown gate in CheckForUpdatesManual pass at once.
-        s.LastManualCheckAttemptUtc = null;
-        _settings.Save(s);
-        _appSettings = s;
+        settings.LastManualCheckAttemptUtc = null;
+        _settings.Save(settings);
+        _appSettings = settings;
         await CheckForUpdatesManual();
     }
 
@@ -625,9 +625,9 @@ public partial class MainViewModel : ViewModelBase
     /// </summary>
     private void StampLastPlayed(GameId game)
     {
-        var s = _settings.Load();
-        s.For(game).LastPlayedUtc = UtcNow();
-        _settings.Save(s);
+        var settings = _settings.Load();
+        settings.For(game).LastPlayedUtc = UtcNow();
+        _settings.Save(settings);
     }
 
     private void LaunchGame()
