@@ -12,7 +12,6 @@ using BrabeVio.Models.Games;
 using BrabeVio.Services;
 using BrabeVio.Services.Account;
 using BrabeVio.Services.Import;
-using DownloadServiceType = BrabeVio.Services.IDownloadService;
 
 namespace BrabeVio.ViewModels;
 
@@ -122,7 +121,7 @@ public partial class SettingsViewModel : ViewModelBase
     public SettingsViewModel(
         ISettingsService settings,
         IGameService game,
-        DownloadServiceType download,
+        IDownloadService download,
         IApiService api,
         IToastService toast,
         IGameDataService? gameData = null,
@@ -279,11 +278,11 @@ public partial class SettingsViewModel : ViewModelBase
     /// </summary>
     public void RefreshManualCheckCooldown()
     {
-        var s = _settings.Load();
+        var settings = _settings.Load();
         // Called when the main window stamps a new attempt. The cooldown is always rebuilt from
         // the persisted time, not from a local timer.
-        if (s.LastManualCheckAttemptUtc is { } t)
-            _ = StartOrResumeCooldown(t);
+        if (settings.LastManualCheckAttemptUtc is { } lastAttempt)
+            _ = StartOrResumeCooldown(lastAttempt);
         else
         {
             // No stamp yet — clear disabled state that could linger from a prior session.
@@ -300,19 +299,19 @@ public partial class SettingsViewModel : ViewModelBase
     [RelayCommand]
     private void ResetUpdateCheckCooldown()
     {
-        var s = _settings.Load();
+        var settings = _settings.Load();
         // When no stamp is stored there is nothing to clear on disk or in the main window, so only
         // the button is re-enabled and no toast is shown.
-        if (s.LastManualCheckAttemptUtc is null)
+        if (settings.LastManualCheckAttemptUtc is null)
         {
             CanCheckForUpdates = true;
             return;
         }
 
-        s.LastManualCheckAttemptUtc = null;
+        settings.LastManualCheckAttemptUtc = null;
         // The stamp is persisted as null before the countdown is cancelled, so a reload cannot
         // bring the cooldown back.
-        _settings.Save(s);
+        _settings.Save(settings);
 
         _cooldownCts?.Cancel();
         CanCheckForUpdates = true;
@@ -399,8 +398,7 @@ public partial class SettingsViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            var friendly = ErrorMessages.Friendly(ex);
-            _toast.Error("Repair failed", friendly);
+            _toast.Error("Repair failed", ErrorMessages.Friendly(ex));
         }
         finally
         {
@@ -465,10 +463,10 @@ public partial class SettingsViewModel : ViewModelBase
             IsInstalled = false;
             // The runtime version and build keys are cleared, so the next launch treats the
             // runtime as absent.
-            var s = _settings.Load();
-            s.RuntimeVersion = null;
-            s.RuntimeBuildKeys = null;
-            _settings.Save(s);
+            var settings = _settings.Load();
+            settings.RuntimeVersion = null;
+            settings.RuntimeBuildKeys = null;
+            _settings.Save(settings);
             OnGameUninstalled?.Invoke();
         }
         catch (Exception ex)
@@ -722,14 +720,14 @@ public partial class SettingsViewModel : ViewModelBase
         // Only the launcher fields shown here are written. The rest come from the settings loaded
         // from disk, so the move does not also commit every other unsaved edit.
         InstallPath = newPath;
-        var s = _settings.Load();
-        s.InstallPath = InstallPath;
-        s.BandwidthLimitMbps = BandwidthLimitMbps;
-        s.DiscordPresenceEnabled = DiscordPresenceEnabled;
-        s.AutoLogin = AutoLogin;
-        s.CheckUpdatesOnLaunch = CheckUpdatesOnLaunch;
-        s.VerifyMode = QuickUpdateChecks ? VerifyMode.Quick : VerifyMode.Full;
-        _settings.Save(s);
+        var settings = _settings.Load();
+        settings.InstallPath = InstallPath;
+        settings.BandwidthLimitMbps = BandwidthLimitMbps;
+        settings.DiscordPresenceEnabled = DiscordPresenceEnabled;
+        settings.AutoLogin = AutoLogin;
+        settings.CheckUpdatesOnLaunch = CheckUpdatesOnLaunch;
+        settings.VerifyMode = QuickUpdateChecks ? VerifyMode.Quick : VerifyMode.Full;
+        _settings.Save(settings);
     }
 
     /// <summary>Turns a move/copy/delete exception into a short, actionable sentence: access denied,
