@@ -116,7 +116,7 @@ public partial class SettingsViewModel : ViewModelBase
     /// <summary>
     /// Raised after the runtime is uninstalled, so the Play page can return to its install state.
     /// </summary>
-    public event Action? OnGameUninstalled;
+    public event Action? OnRuntimeUninstalled;
 
     public SettingsViewModel(
         ISettingsService settings,
@@ -467,7 +467,7 @@ public partial class SettingsViewModel : ViewModelBase
             settings.RuntimeVersion = null;
             settings.RuntimeBuildKeys = null;
             _settings.Save(settings);
-            OnGameUninstalled?.Invoke();
+            OnRuntimeUninstalled?.Invoke();
         }
         catch (Exception ex)
         {

@@ -71,7 +71,7 @@ public partial class MainWindow : Window
             settings.OnManualUpdateCheckRequested += () => _ = vm.CheckForUpdatesManual();
             vm.ManualCheckAttempted += settings.RefreshManualCheckCooldown;
             settings.OnManualCheckCooldownReset += vm.OnManualCheckCooldownCleared;
-            settings.OnGameUninstalled += () => _ = _home?.LoadAsync();
+            settings.OnRuntimeUninstalled += () => _ = _home?.LoadAsync();
         }
         if (_account is { } account)
             vm.OnAuthPageRefreshNeeded += () => _ = account.LoadAsync();
