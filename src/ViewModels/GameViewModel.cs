@@ -69,9 +69,9 @@ public partial class GameViewModel : ViewModelBase
 
     private void RefreshSession()
     {
-        var s = _session;
+        var session = _session;
         // Live only when the monitor follows a game and that game is the one on this page.
-        IsSessionLive = s != null && s.IsFollowing && s.Game == Info.Id;
+        IsSessionLive = session != null && session.IsFollowing && session.Game == Info.Id;
         SessionLine = IsSessionLive ? SessionText.Live(_session!.Status, _session.Elapsed) : "";
     }
 
@@ -86,7 +86,7 @@ public partial class GameViewModel : ViewModelBase
     /// Short title of the running game, or null when none runs. It is a plain field, so a change to
     /// it is announced through NotifyImportAvailability.
     /// </summary>
-    private string? _gameRunning;
+    private string? _runningName;
 
     /// <summary>Which game this page is about. Set by Load.</summary>
     [ObservableProperty] private GameInfo _info = GameCatalog.Get(GameId.ValrelioX);
@@ -124,13 +124,13 @@ public partial class GameViewModel : ViewModelBase
     public System.Action<GameId>? RequestUninstall { get; set; }
 
     /// <summary>Why an action is blocked while a game is running.</summary>
-    private string GameRunningReason => $"{_gameRunning} is running.";
+    private string GameRunningReason => $"{_runningName} is running.";
 
-    public bool CanUninstall => HasData && !_runner.IsRunning && _gameRunning == null;
+    public bool CanUninstall => HasData && !_runner.IsRunning && _runningName == null;
     /// <summary>
     /// Checked in the same order as CanUninstall. Empty exactly when uninstall is allowed.
     /// </summary>
-    public string UninstallBlockedReason => _gameRunning != null ? GameRunningReason
+    public string UninstallBlockedReason => _runningName != null ? GameRunningReason
                                           : _runner.IsRunning    ? RunningReason
                                           : !HasData             ? "Nothing imported for this game."
                                           : "";
@@ -154,7 +154,7 @@ public partial class GameViewModel : ViewModelBase
 
     /// <summary>Whether Import can start, and why it cannot.</summary>
     public bool CanImport => !_runner.IsRunning
-                             && _gameRunning == null
+                             && _runningName == null
                              && ExtractorAvailable
                              && !string.IsNullOrWhiteSpace(DiscImagePath);
 
@@ -162,7 +162,7 @@ public partial class GameViewModel : ViewModelBase
     /// Mirrors CanImport in order. The first reason that applies is the one shown, and it is empty
     /// when import can start.
     /// </summary>
-    public string ImportBlockedReason => _gameRunning != null     ? GameRunningReason
+    public string ImportBlockedReason => _runningName != null     ? GameRunningReason
                                        : _runner.IsRunning        ? RunningReason
                                        : !ExtractorAvailable      ? "No extractor.exe next to the runtime. Install or build the tools first."
                                        : string.IsNullOrWhiteSpace(DiscImagePath) ? "Choose the disc image first."
@@ -231,7 +231,7 @@ public partial class GameViewModel : ViewModelBase
             // Name the right game. The active one may not be the one running.
             var running = _game.IsGameRunning();
             // If the service gives no running game, the active game's title is shown instead.
-            _gameRunning = running ? GameCatalog.Get(_game.RunningGame ?? id).ShortTitle : null;
+            _runningName = running ? GameCatalog.Get(_game.RunningGame ?? id).ShortTitle : null;
             // The editor is locked only when the running game is this one. Another game running
             // leaves it editable.
             InGame.Load(id, settings.Debug.Enabled, running && _game.RunningGame == id, HasData);
@@ -241,7 +241,7 @@ public partial class GameViewModel : ViewModelBase
         {
             _loading = false;
         }
-        // Called after the flag is cleared. _gameRunning is a plain field, so the import and
+        // Called after the flag is cleared. _runningName is a plain field, so the import and
         // uninstall properties that read it would not refresh on their own.
         NotifyImportAvailability();
     }
