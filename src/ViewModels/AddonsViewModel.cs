@@ -603,8 +603,8 @@ public partial class AddonsViewModel : ViewModelBase
             return;
         }
 
-        var on = settings.For(game).TexturePacks.Count(c => c.Enabled);
-        var subject = on switch
+        var enabledCount = settings.For(game).TexturePacks.Count(c => c.Enabled);
+        var subject = enabledCount switch
         {
             1 => "the texture pack",
             > 1 => "the texture packs",
