@@ -51,8 +51,8 @@ public partial class AddonsPage : UserControl
             Tabs.SelectedIndex = 1;  
         // Dialogs are shown by the window's main view model; if the page has no window or that
         // model, nothing happens.
-        viewModel.RequestUpscale = (GameId game) => ((Window.GetWindow(this) as Window)?.DataContext as MainViewModel)?.ShowUpscaleClipsModal(game);
-        viewModel.RequestRemove = (GameId game) => ((Window.GetWindow(this) as Window)?.DataContext as MainViewModel)?.ShowRemoveUpscaleModal(game);
+        viewModel.RequestUpscale = (GameId game) => (Window.GetWindow(this)?.DataContext as MainViewModel)?.ShowUpscaleClipsModal(game);
+        viewModel.RequestRemove = (GameId game) => (Window.GetWindow(this)?.DataContext as MainViewModel)?.ShowRemoveUpscaleModal(game);
         viewModel.PickTexturePackZip = () =>
         {
             OpenFileDialog dialog = new()
