@@ -18,11 +18,11 @@ public static class TabPanels
             typeof(FrameworkElement),
             typeof(TabPanels));
 
-    private static FrameworkElement? GetWanted(FrameworkElement e) =>
-        (FrameworkElement?)e.GetValue(WantedProperty);
+    private static FrameworkElement? GetWanted(FrameworkElement panel) =>
+        (FrameworkElement?)panel.GetValue(WantedProperty);
 
-    private static void SetWanted(FrameworkElement e, FrameworkElement v) =>
-        e.SetValue(WantedProperty, v);
+    private static void SetWanted(FrameworkElement panel, FrameworkElement wanted) =>
+        panel.SetValue(WantedProperty, wanted);
 
     public static FrameworkElement Show(
         IReadOnlyList<FrameworkElement> panels, int index, FrameworkElement? active)
@@ -61,12 +61,12 @@ public static class TabPanels
         else
         {
             // First show (or re-show of an already-settled panel): nothing to interrupt.
-            foreach (var e in panels)
+            foreach (var panel in panels)
             {
                 // Clearing the animations lets the local Opacity and Visibility assignments below
                 // take effect on panels left mid-fade.
-                e.BeginAnimation(UIElement.OpacityProperty, null);
-                e.Visibility = Visibility.Collapsed;
+                panel.BeginAnimation(UIElement.OpacityProperty, null);
+                panel.Visibility = Visibility.Collapsed;
             }
             show.Opacity = 1;
             show.Visibility = Visibility.Visible;
