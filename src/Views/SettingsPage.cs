@@ -99,8 +99,8 @@ public partial class SettingsPage : UserControl
 
         // DataContext is read again after the modal dialog returns, and blank selections are
         // dropped before the path is trimmed and handed to the command.
-        if (DataContext is SettingsViewModel vm2 && !string.IsNullOrWhiteSpace(dlg.FolderName))
-            vm2.MoveInstallCommand.Execute(dlg.FolderName.Trim());
+        if (DataContext is SettingsViewModel currentVm && !string.IsNullOrWhiteSpace(dlg.FolderName))
+            currentVm.MoveInstallCommand.Execute(dlg.FolderName.Trim());
     }
 
 }
