@@ -363,28 +363,28 @@ namespace BrabeVio.Views
 
             // Grows the fill to the full bar width before the flash, whatever progress it actually
             // reached.
-            var collapse = new DoubleAnimation(BarBorder.ActualWidth,
+            var growToFull = new DoubleAnimation(BarBorder.ActualWidth,
                 TimeSpan.FromMilliseconds(160))
             {
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
             };
-            collapse.Completed += (_, _) =>
+            growToFull.Completed += (_, _) =>
             {
                 // Runs only after the fill has grown to the full bar width. The flash rises to
                 // 0.55 opacity by 90 ms and falls back to 0 by 380 ms, and the fill fade starts
                 // 120 ms in, so the two overlap.
-                var pass = new DoubleAnimationUsingKeyFrames();
-                pass.KeyFrames.Add(new EasingDoubleKeyFrame(0.55,
+                var flash = new DoubleAnimationUsingKeyFrames();
+                flash.KeyFrames.Add(new EasingDoubleKeyFrame(0.55,
                     KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(90)),
                     new CubicEase { EasingMode = EasingMode.EaseOut }));
-                pass.KeyFrames.Add(new EasingDoubleKeyFrame(0,
+                flash.KeyFrames.Add(new EasingDoubleKeyFrame(0,
                     KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(380)),
                     new CubicEase { EasingMode = EasingMode.EaseIn }));
-                ProgressFlash.BeginAnimation(OpacityProperty, pass);
+                ProgressFlash.BeginAnimation(OpacityProperty, flash);
 
                 Fade(TimeSpan.FromMilliseconds(120));
             };
-            ProgressFill.BeginAnimation(WidthProperty, collapse);
+            ProgressFill.BeginAnimation(WidthProperty, growToFull);
         }
 
         private void GlideTo(double target)
@@ -419,12 +419,12 @@ namespace BrabeVio.Views
         {
             // Fades from the current opacity to 0. With a BeginTime of zero this starts at once;
             // after a completed download it waits for the flash.
-            var arrive = new DoubleAnimation(0, TimeSpan.FromMilliseconds(320))
+            var fadeOut = new DoubleAnimation(0, TimeSpan.FromMilliseconds(320))
             {
                 BeginTime = after,
                 EasingFunction = new CubicEase { EasingMode = EasingMode.EaseIn }
             };
-            arrive.Completed += (_, _) =>
+            fadeOut.Completed += (_, _) =>
             {
                 // A fill re-armed while this fade was running must not be cleared.
                 if (_fillArmed)
@@ -436,7 +436,7 @@ namespace BrabeVio.Views
                 ProgressFill.BeginAnimation(WidthProperty, null);
                 ProgressFill.Width = 0;
             };
-            ProgressFill.BeginAnimation(OpacityProperty, arrive);
+            ProgressFill.BeginAnimation(OpacityProperty, fadeOut);
         }
 
         // ==================== GLIDE RELEASE ====================
