@@ -342,7 +342,7 @@ namespace BrabeVio.Views
             else if (_fillArmed || ProgressFill.Opacity > 0)
             {
                 _fillArmed = false;
-                // A progress of 99.5 or more counts as complete and gets the collapse-and-flash
+                // A progress of 99.5 or more counts as complete and gets the grow-and-flash
                 // exit. Anything lower just fades out in place.
                 LeaveDownloadMode((vm.DownloadProgress >= 99.5));
             }
