@@ -1,7 +1,7 @@
 namespace BrabeVio.Services.Account;
 
 /// <summary>
-/// Holds the realm user between the launcher&#39;s requests and puts that user&#39;s refresh
+/// Holds the realm user between the launcher's requests and puts that user's refresh
 /// token in the credential store under <see cref="CredentialTargetFor"/>.
 /// </summary>
 public sealed class AccountSession : IAccountSession

@@ -6,21 +6,21 @@ using System.Text.Json;
 namespace BrabeVio.Services.Account;
 
 /// <summary>
-/// Speaks the realm&#39;s OpenID Connect endpoints directly.
+/// Speaks the realm's OpenID Connect endpoints directly.
 ///
 /// The realm publishes its own endpoints, so nothing here names a path. What the launcher
-/// keeps is the issuer and the client&#39;s id. The discovery document is fetched once and
+/// keeps is the issuer and the client's id. The discovery document is fetched once and
 /// its <c>issuer</c> must be the realm itself.
 ///
 /// Sign-in uses the device authorization grant: the user approves the launcher on the
-/// realm&#39;s own page while the launcher polls for the answer.
+/// realm's own page while the launcher polls for the answer.
 /// </summary>
 public sealed class OidcClient : IOidcClient
 {
-    /// <summary>RFC 8628 &#167;3.4</summary>
+    /// <summary>RFC 8628 §3.4</summary>
     public const string DeviceCodeGrant = "urn:ietf:params:oauth:grant-type:device_code";
 
-    /// <summary>RFC 8628 &#167;3.5: &quot;add 5 seconds to the current polling interval&quot;.</summary>
+    /// <summary>RFC 8628 §3.5: "add 5 seconds to the current polling interval".</summary>
     public static readonly TimeSpan SlowDownStep = TimeSpan.FromSeconds(5);
 
     /// <summary>
@@ -50,7 +50,7 @@ public sealed class OidcClient : IOidcClient
     }
 
     /// <remarks>
-    /// RFC 8414 &#167;3: the document is served under the issuer, wherever the issuer
+    /// RFC 8414 §3: the document is served under the issuer, wherever the issuer
     /// points.
     /// </remarks>
     public async Task<OidcDiscovery> GetDiscoveryAsync(CancellationToken ct = default)
@@ -122,7 +122,7 @@ public sealed class OidcClient : IOidcClient
     }
 
     /// <remarks>
-    /// RFC 8628 &#167;3.5: every poll is a full <c>POST</c> to the token endpoint, at most
+    /// RFC 8628 §3.5: every poll is a full <c>POST</c> to the token endpoint, at most
     /// once per <c>interval</c>, and the refusal for polling too soon adds five seconds to it.
     /// </remarks>
     public async Task<DevicePollOutcome> PollForTokenAsync(DeviceAuthorization authorization,
@@ -174,7 +174,7 @@ public sealed class OidcClient : IOidcClient
     }
 
     /// <remarks>
-    /// RFC 6749 &#167;6: a refused refresh token is how the session learns it has ended;
+    /// RFC 6749 §6: a refused refresh token is how the session learns it has ended;
     /// that is an answer, not an exception.
     /// </remarks>
     public async Task<RefreshOutcome> RefreshAsync(string refreshToken, CancellationToken ct = default)
@@ -248,7 +248,7 @@ public sealed class OidcClient : IOidcClient
     }
 
     /// <remarks>
-    /// RFC 8628 &#167;5.2 and RFC 6749 &#167;5.2 both answer a refused request with a JSON
+    /// RFC 8628 §5.2 and RFC 6749 §5.2 both answer a refused request with a JSON
     /// error object, often beside a non-2xx status. 5xx and unparseable bodies are the
     /// distinct transport faults, and surface as exceptions for the caller to class.
     /// </remarks>
